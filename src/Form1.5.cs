@@ -355,9 +355,9 @@ namespace WindowsFormsApplication31
         /// </summary>
         private void LoadServerStatusSkins()
         {
-            if (this._imgSrvOuter == null) this._imgSrvOuter = this.Skin("bg_peers", null);
+            if (this._imgSrvOuter == null) this._imgSrvOuter = Skin("bg_peers", null);
             if (this._imgSrvList == null)
-                this._imgSrvList = this.Skin("bg_list_ripfiles", null) ?? this.Skin("bg_list_peers", null);
+                this._imgSrvList = Skin("bg_list_ripfiles", null) ?? Skin("bg_list_peers", null);
         }
 
         /// <summary>
