@@ -163,7 +163,7 @@ namespace WindowsFormsApplication31
         private void button7_Click(object sender, EventArgs e)
         {
             if (_updatePending && !_updating && !_checking)
-                StartUpdate();
+                StartUpdate(false, false);
         }
 
         /// <summary>
@@ -181,7 +181,7 @@ namespace WindowsFormsApplication31
 
             if (_updatePending && !_checking)
             {
-                StartUpdate();
+                StartUpdate(false, false);
                 return;
             }
 

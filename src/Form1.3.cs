@@ -134,9 +134,9 @@ namespace WindowsFormsApplication31
             // _maintenanceFeed.
             SyncMaintenanceFlag();
 
-            // Online needs _auth, _fe and no maintenance. The same value drives the play state,
+            // Online needs _auth, frontEndOk and no maintenance. The same value drives the play state,
             // the auth controls and the news mode, where offline is !online.
-            bool online = _auth && _fe && !_maintenance;
+            bool online = _auth && frontEndOk && !_maintenance;
             RecomputeCanPlay(online, _files, _hooks, _gameRunning);
             ApplyStatusHint();
             ApplyAuthVisibility(online);
@@ -204,7 +204,7 @@ namespace WindowsFormsApplication31
                         // ApplyFeedMaintenance returns early when the flag is unchanged. The check
                         // below re-applies the online visual for that case.
                         ApplyFeedMaintenance(mf);
-                        if (_auth && _fe && !_maintenance)
+                        if (_auth && frontEndOk && !_maintenance)
                             ApplyNewsBannerVisual(false);
                     });
                 }
