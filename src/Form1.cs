@@ -219,6 +219,7 @@ namespace WindowsFormsApplication31
             // Must run first: _root feeds every Profiles path, including the IP files read by
             // ResolveHost and the saved login.
             ResolveClient(out _bin, out _root);
+            FormSkins.FormsRoot = Path.Combine(_root, "Profiles", "forms");
             // The host is needed before EnsureAccountCfg and before ApplyUi builds the default
             // news URL from it.
             _host = ResolveHost();
@@ -433,9 +434,9 @@ namespace WindowsFormsApplication31
 
         private static void ResolveClient(out string bin, out string root)
         {
-            // Trimming the trailing backslash makes Directory.GetParent return the real parent
+            // Trimming the trailing separator makes Directory.GetParent return the real parent
             // instead of the same folder.
-            bin = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+            bin = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
             // Case one: the launcher sits beside the game executable, so root is its parent, e.g.
             // C:\Game\bin gives root C:\Game.
             if (File.Exists(Path.Combine(bin, "AOgame.exe")))
