@@ -16,18 +16,15 @@ BLOCKS_MIN = 32 * 1024 * 1024
 BLOCK_SIZE = 4 * 1024 * 1024
 
 
-def sha_of(path, start=0, length=None):
-    h = hashlib.sha256()
+def chunks(path, start, length, size=1 << 20):
     with open(path, "rb") as f:
         f.seek(start)
-        left = os.path.getsize(path) - start if length is None else length
-        while left > 0:
-            chunk = f.read(min(left, 1 << 20))
+        while length > 0:
+            chunk = f.read(min(length, size))
             if not chunk:
                 break
-            h.update(chunk)
-            left -= len(chunk)
-    return h.hexdigest()
+            yield chunk
+            length -= len(chunk)
 
 
 def manifest(root, version):
@@ -36,12 +33,15 @@ def manifest(root, version):
         for n in sorted(names):
             p = os.path.join(d, n)
             st = os.stat(p)
+            whole, blocks = hashlib.sha256(), []
+            for block in chunks(p, 0, st.st_size, BLOCK_SIZE):
+                whole.update(block)
+                blocks.append(hashlib.sha256(block).hexdigest())
             e = {"path": os.path.relpath(p, root).replace(os.sep, "/"), "size": st.st_size,
-                 "sha256": sha_of(p),
+                 "sha256": whole.hexdigest(),
                  "mtimeUtc": datetime.fromtimestamp(int(st.st_mtime), timezone.utc).strftime("%Y-%m-%dT%H:%M:%SZ")}
             if st.st_size >= BLOCKS_MIN:
-                e["blockSize"] = BLOCK_SIZE
-                e["blocks"] = [sha_of(p, o, BLOCK_SIZE) for o in range(0, st.st_size, BLOCK_SIZE)]
+                e["blockSize"], e["blocks"] = BLOCK_SIZE, blocks
             files.append(e)
     return {"version": version, "baseUrl": "/client/files", "files": files}
 
@@ -89,13 +89,8 @@ class Portal(BaseHTTPRequestHandler):
         self.send_header("Accept-Ranges", "bytes")
         self.end_headers()
         if body:
-            with open(local, "rb") as f:
-                f.seek(start)
-                left = end - start + 1
-                while left > 0:
-                    chunk = f.read(min(left, 1 << 20))
-                    self.wfile.write(chunk)
-                    left -= len(chunk)
+            for chunk in chunks(local, start, end - start + 1):
+                self.wfile.write(chunk)
 
 
 def listen(port):

@@ -5,7 +5,8 @@ set -e
 cd "$(dirname "$0")/.."
 [ -d stubs/served ] || stubs/make-client.sh stubs/served
 python3 stubs/portal.py --client stubs/served "$@" &
+trap 'kill $!' EXIT
 mkdir -p run/bin run/Profiles
 cp bin/Release/net48/* run/bin/
 hostname -I | awk '{print $1}' > run/Profiles/gateway.ip
-MONO_IOMAP=all exec mono run/bin/WindowsFormsApplication31.exe
+MONO_IOMAP=all mono run/bin/WindowsFormsApplication31.exe
