@@ -90,7 +90,7 @@ public class RuleTests
         Assert.Equal(5, Field<System.Collections.IList>(d, "Widgets").Count);
     }
 
-    static string StubData
+    internal static string StubData
     {
         get
         {

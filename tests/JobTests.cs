@@ -1,0 +1,201 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using WindowsFormsApplication31;
+using Xunit;
+
+/// <summary>
+/// A sample client made by stubs/make-client.sh, served by stubs/portal.py, and a copy of it in
+/// ProdAllods/ beside the test assembly, where the launcher finds its client.
+/// </summary>
+public class StandIns : IDisposable
+{
+    public readonly string Here = AppDomain.CurrentDomain.BaseDirectory, Served, Root, Ip;
+    readonly Process _portal;
+
+    public StandIns()
+    {
+        string repo = Path.GetDirectoryName(Path.GetDirectoryName(RuleTests.StubData));
+        Served = Path.Combine(Here, "served");
+        Root = Path.Combine(Here, "ProdAllods");
+        Sh("rm -rf '" + Served + "' '" + Root + "' && '" + repo + "/stubs/make-client.sh' '" + Served +
+           "' && cp -a --sparse=always '" + Served + "' '" + Root + "'");
+        Ip = Sh("hostname -I | awk '{print $1}'").Trim();
+        File.WriteAllText(Path.Combine(Root, "Profiles", "gateway.ip"), Ip);
+        _portal = Process.Start("sh", "-c \"exec python3 '" + repo + "/stubs/portal.py' --client '" + Served + "' 2>/dev/null\"");
+        Jobs.Wait(() => { try { using (new TcpClient(Ip, 8888)) return true; } catch { return false; } }, 10);
+    }
+
+    public static string Sh(string cmd)
+    {
+        var p = Process.Start(new ProcessStartInfo("sh", "-c \"" + cmd.Replace("\"", "\\\"") + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+        string o = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return o;
+    }
+
+    public void Dispose()
+    {
+        try { _portal.Kill(); } catch { }
+        Sh("pkill -f ProdAllods/bin/AOgame.exe; true");
+    }
+}
+
+public class Jobs : IClassFixture<StandIns>
+{
+    readonly StandIns _s;
+    public Jobs(StandIns s) { _s = s; }
+
+    public static void Wait(Func<bool> done, int seconds = 60)
+    {
+        DateTime end = DateTime.Now.AddSeconds(seconds);
+        while (!done())
+        {
+            if (DateTime.Now > end) throw new TimeoutException();
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+    }
+
+    static T Get<T>(object o, string name) =>
+        (T)typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+    static Form1 Open()
+    {
+        var f = new Form1();
+        f.Show();
+        Wait(() => Get<bool>(f, "_statusReady"));
+        return f;
+    }
+
+    static void Click(Form1 f, string widget) =>
+        Get<List<Button>>(f, "_extraButtons").First(b => b.Text == widget).PerformClick();
+
+    string ClientFile(string rel) => Path.Combine(_s.Root, rel);
+
+    string Log => File.ReadAllText(ClientFile("Profiles/launcher.log"));
+
+    [Fact]
+    public void LayoutMountsItsWidgetsAndNewsComesFromTheFeed()
+    {
+        using (Form1 f = Open())
+        {
+            var widgets = Get<List<Button>>(f, "_extraButtons");
+            Assert.Equal(new[] { "news", "serverstatus", "repair", "prefs", "lang" }, widgets.Select(b => b.Text));
+            Assert.All(widgets, b => Assert.Same(f, b.Parent));
+            var links = Get<List<LinkLabel>>(f, "_newsLinks");
+            Wait(() => links.Any(l => l.Text == "Servers are open"));
+        }
+    }
+
+    [Fact]
+    public void ServerStatusTabListsTheShardsWithTheirProbes()
+    {
+        using (Form1 f = Open())
+        {
+            Click(f, "serverstatus");
+            var rows = Get<System.Collections.IList>(f, "_srvRows");
+            Func<string, string, bool> probe = (name, field) =>
+            {
+                lock (Get<object>(f, "_srvLock"))
+                    foreach (object r in rows)
+                        if ((string)r.GetType().GetField("Name").GetValue(r) == name) return (bool)r.GetType().GetField(field).GetValue(r);
+                return false;
+            };
+            Wait(() => probe("Main shard", "AuthOk") && probe("Main shard", "FeOk") && probe("Test shard", "AuthOk"));
+            Assert.False(probe("Test shard", "FeOk")); // its front end port 9323 is closed
+        }
+    }
+
+    [Fact]
+    public void FilesCheckFindsAMissingFileAndRepairRefetchesItAndDamagedOnes()
+    {
+        File.Delete(ClientFile("bin/HookDll.dll"));
+        File.WriteAllText(ClientFile("data/Bin/Maps_3.bin"), "bad");
+        using (var w = File.OpenWrite(ClientFile("data/Packs/World.pak"))) { w.Position = 5000000; w.WriteByte(7); }
+        using (Form1 f = Open())
+        {
+            Assert.Contains("bin/HookDll.dll", Get<string>(f, "_filesDetail"));
+            Assert.True(Get<bool>(f, "_updatePending"), "pending");
+            Click(f, "repair");
+            Click(f, "repair");
+            Assert.True(Get<bool>(f, "_repairRunning"), "running");
+            Wait(() => !Get<bool>(f, "_updating"));
+            Assert.True(Get<bool>(f, "_files"), Get<string>(f, "_filesDetail") + "|" + Get<string>(f, "_ripStatus"));
+        }
+        Assert.Equal(8192, new FileInfo(ClientFile("bin/HookDll.dll")).Length);
+        Assert.Equal("map 3\n", File.ReadAllText(ClientFile("data/Bin/Maps_3.bin")));
+        Assert.Contains("block-sync data/Packs/World.pak · fetched 1/25 blocks", Log);
+        Assert.Equal("", StandIns.Sh("cmp '" + ClientFile("data/Packs/World.pak") + "' '" + _s.Served + "/data/Packs/World.pak'"));
+    }
+
+    [Fact]
+    public void PrefsAreSavedAndLoadedBack()
+    {
+        using (Form1 f = Open())
+        {
+            Click(f, "prefs");
+            object mute = typeof(Form1).GetField("_prefsMute", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+            mute.GetType().GetProperty("Checked").SetValue(mute, true);
+            Get<Button>(f, "_prefsApply").PerformClick();
+        }
+        Assert.Contains("soundMute = 1", File.ReadAllText(ClientFile("Personal/global.cfg")));
+        Assert.True(File.Exists(ClientFile("Profiles/launcher_prefs.cfg")));
+        using (Form1 f = Open())
+        {
+            Click(f, "prefs");
+            object mute = typeof(Form1).GetField("_prefsMute", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+            Assert.True((bool)mute.GetType().GetProperty("Checked").GetValue(mute));
+        }
+    }
+
+    [Fact]
+    public void LanguageToggleSwitchesTextsAndIsKept()
+    {
+        using (Form1 f = Open())
+        {
+            Click(f, "prefs");
+            Click(f, "lang");
+            Assert.Equal("eng", Get<string>(f, "_lang"));
+            Assert.Equal("Settings", Get<Label>(f, "_prefsHeader").Text);
+            Assert.Contains("localization = \"eng\"", File.ReadAllText(ClientFile("Personal/global.cfg")));
+            Click(f, "lang");
+            Assert.Equal("Настройки", Get<Label>(f, "_prefsHeader").Text);
+        }
+    }
+
+    [Fact]
+    public void PortalLinksResolveAgainstThePortal()
+    {
+        using (Form1 f = Open())
+        {
+            Func<string, string> url = field => (string)typeof(Form1).GetMethod("ResolveNewsItemUrl", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(f, new object[] { Get<string>(f, field) });
+            Assert.Equal("http://" + _s.Ip + ":8888/", url("_forumLink"));
+            Assert.Equal("http://" + _s.Ip + ":8888/#register", url("_registerLink"));
+        }
+    }
+
+    [Fact]
+    public void PlayStartsTheClientWithTheSavedLoginAndCloseExits()
+    {
+        string args = ClientFile("bin/AOgame.args.txt");
+        File.Delete(args);
+        Form1 f = Open();
+        Get<TextBox>(f, "_loginBox").Text = "tester";
+        Wait(() => Get<bool>(f, "_canPlay"));
+        Get<Button>(f, "button3").PerformClick();
+        Wait(() => File.Exists(args), 30);
+        Assert.StartsWith("args: -login tester", File.ReadAllText(args));
+        Assert.Contains(_s.Ip + ":9340", File.ReadAllText(ClientFile("Profiles/accountServer.cfg")));
+        StandIns.Sh("pkill -f ProdAllods/bin/AOgame.exe; true");
+        Get<Button>(f, "button1").PerformClick();
+        Assert.True(f.IsDisposed);
+    }
+}
