@@ -198,4 +198,20 @@ public class Jobs : IClassFixture<StandIns>
         Get<Button>(f, "button1").PerformClick();
         Assert.True(f.IsDisposed);
     }
+
+    [Fact]
+    public void AFileThePortalLacksIsSkippedAndAnUnreachableOneFails()
+    {
+        using (Form1 f = Open())
+        {
+            Type mf = typeof(Form1).GetNestedType("ManifestFile", BindingFlags.NonPublic);
+            object file = Activator.CreateInstance(mf, true);
+            mf.GetField("path").SetValue(file, "data/absent.bin");
+            MethodInfo fetch = typeof(Form1).GetMethod("FetchRemoteFile", BindingFlags.NonPublic | BindingFlags.Instance);
+            string local = ClientFile("data/absent.bin");
+            Assert.Equal("skip", fetch.Invoke(f, new object[] { _s.Ip, "/client/files", file, local, CancellationToken.None, null }));
+            Assert.False(File.Exists(local));
+            Assert.StartsWith("download-fail", (string)fetch.Invoke(f, new object[] { "host.invalid", "/client/files", file, local, CancellationToken.None, null }));
+        }
+    }
 }

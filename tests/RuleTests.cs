@@ -90,6 +90,26 @@ public class RuleTests
         Assert.Equal(5, Field<System.Collections.IList>(d, "Widgets").Count);
     }
 
+    [Fact]
+    public void TheLogRotatesWhenFullAndKeepsTwoOldLogs()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "logroot" + Guid.NewGuid().ToString("N"));
+        string log = Path.Combine(root, "Profiles", "launcher.log");
+        object form = FormatterServices.GetUninitializedObject(typeof(Form1));
+        typeof(Form1).GetField("_root", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, root);
+        Directory.CreateDirectory(Path.GetDirectoryName(log));
+        for (int i = 1; i <= 3; i++)
+        {
+            File.WriteAllText(log, i + new string('x', 512 * 1024));
+            Call(form, "Log", "after " + i);
+        }
+        Assert.StartsWith("3x", File.ReadAllText(log + ".1"));
+        Assert.StartsWith("2x", File.ReadAllText(log + ".2"));
+        Assert.False(File.Exists(log + ".3"));
+        Assert.EndsWith("after 3\r\n", File.ReadAllText(log));
+        Directory.Delete(root, true);
+    }
+
     internal static string StubData
     {
         get
