@@ -9,6 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using WindowsFormsApplication31;
 using Xunit;
+using static RuleTests;
 
 /// <summary>
 /// A sample client made by stubs/make-client.sh, served by stubs/portal.py, and a copy of it in
@@ -63,19 +64,16 @@ public class Jobs : IClassFixture<StandIns>
         }
     }
 
-    static T Get<T>(object o, string name) =>
-        (T)typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-
     static Form1 Open()
     {
         var f = new Form1();
         f.Show();
-        Wait(() => Get<bool>(f, "_statusReady"));
+        Wait(() => Field<bool>(f, "_statusReady"));
         return f;
     }
 
     static void Click(Form1 f, string widget) =>
-        Get<List<Button>>(f, "_extraButtons").First(b => b.Text == widget).PerformClick();
+        Field<List<Button>>(f, "_extraButtons").First(b => b.Text == widget).PerformClick();
 
     string ClientFile(string rel) => Path.Combine(_s.Root, rel);
 
@@ -86,10 +84,10 @@ public class Jobs : IClassFixture<StandIns>
     {
         using (Form1 f = Open())
         {
-            var widgets = Get<List<Button>>(f, "_extraButtons");
+            var widgets = Field<List<Button>>(f, "_extraButtons");
             Assert.Equal(new[] { "news", "serverstatus", "repair", "prefs", "lang" }, widgets.Select(b => b.Text));
             Assert.All(widgets, b => Assert.Same(f, b.Parent));
-            var links = Get<List<LinkLabel>>(f, "_newsLinks");
+            var links = Field<List<LinkLabel>>(f, "_newsLinks");
             Wait(() => links.Any(l => l.Text == "Servers are open"));
         }
     }
@@ -100,12 +98,12 @@ public class Jobs : IClassFixture<StandIns>
         using (Form1 f = Open())
         {
             Click(f, "serverstatus");
-            var rows = Get<System.Collections.IList>(f, "_srvRows");
+            var rows = Field<System.Collections.IList>(f, "_srvRows");
             Func<string, string, bool> probe = (name, field) =>
             {
-                lock (Get<object>(f, "_srvLock"))
+                lock (Field<object>(f, "_srvLock"))
                     foreach (object r in rows)
-                        if ((string)r.GetType().GetField("Name").GetValue(r) == name) return (bool)r.GetType().GetField(field).GetValue(r);
+                        if (Field<string>(r, "Name") == name) return Field<bool>(r, field);
                 return false;
             };
             Wait(() => probe("Main shard", "AuthOk") && probe("Main shard", "FeOk") && probe("Test shard", "AuthOk"));
@@ -121,13 +119,13 @@ public class Jobs : IClassFixture<StandIns>
         using (var w = File.OpenWrite(ClientFile("data/Packs/World.pak"))) { w.Position = 5000000; w.WriteByte(7); }
         using (Form1 f = Open())
         {
-            Assert.Contains("bin/HookDll.dll", Get<string>(f, "_filesDetail"));
-            Assert.True(Get<bool>(f, "_updatePending"), "pending");
+            Assert.Contains("bin/HookDll.dll", Field<string>(f, "_filesDetail"));
+            Assert.True(Field<bool>(f, "_updatePending"), "pending");
             Click(f, "repair");
             Click(f, "repair");
-            Assert.True(Get<bool>(f, "_repairRunning"), "running");
-            Wait(() => !Get<bool>(f, "_updating"));
-            Assert.True(Get<bool>(f, "_files"), Get<string>(f, "_filesDetail") + "|" + Get<string>(f, "_ripStatus"));
+            Assert.True(Field<bool>(f, "_repairRunning"), "running");
+            Wait(() => !Field<bool>(f, "_updating"));
+            Assert.True(Field<bool>(f, "_files"), Field<string>(f, "_filesDetail") + "|" + Field<string>(f, "_ripStatus"));
         }
         Assert.Equal(8192, new FileInfo(ClientFile("bin/HookDll.dll")).Length);
         Assert.Equal("map 3\n", File.ReadAllText(ClientFile("data/Bin/Maps_3.bin")));
@@ -141,16 +139,16 @@ public class Jobs : IClassFixture<StandIns>
         using (Form1 f = Open())
         {
             Click(f, "prefs");
-            object mute = typeof(Form1).GetField("_prefsMute", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+            object mute = Field<object>(f, "_prefsMute");
             mute.GetType().GetProperty("Checked").SetValue(mute, true);
-            Get<Button>(f, "_prefsApply").PerformClick();
+            Field<Button>(f, "_prefsApply").PerformClick();
         }
         Assert.Contains("soundMute = 1", File.ReadAllText(ClientFile("Personal/global.cfg")));
         Assert.True(File.Exists(ClientFile("Profiles/launcher_prefs.cfg")));
         using (Form1 f = Open())
         {
             Click(f, "prefs");
-            object mute = typeof(Form1).GetField("_prefsMute", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+            object mute = Field<object>(f, "_prefsMute");
             Assert.True((bool)mute.GetType().GetProperty("Checked").GetValue(mute));
         }
     }
@@ -162,11 +160,11 @@ public class Jobs : IClassFixture<StandIns>
         {
             Click(f, "prefs");
             Click(f, "lang");
-            Assert.Equal("eng", Get<string>(f, "_lang"));
-            Assert.Equal("Settings", Get<Label>(f, "_prefsHeader").Text);
+            Assert.Equal("eng", Field<string>(f, "_lang"));
+            Assert.Equal("Settings", Field<Label>(f, "_prefsHeader").Text);
             Assert.Contains("localization = \"eng\"", File.ReadAllText(ClientFile("Personal/global.cfg")));
             Click(f, "lang");
-            Assert.Equal("Настройки", Get<Label>(f, "_prefsHeader").Text);
+            Assert.Equal("Настройки", Field<Label>(f, "_prefsHeader").Text);
         }
     }
 
@@ -175,8 +173,7 @@ public class Jobs : IClassFixture<StandIns>
     {
         using (Form1 f = Open())
         {
-            Func<string, string> url = field => (string)typeof(Form1).GetMethod("ResolveNewsItemUrl", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(f, new object[] { Get<string>(f, field) });
+            Func<string, object> url = field => Call(f, "ResolveNewsItemUrl", Field<string>(f, field));
             Assert.Equal("http://" + _s.Ip + ":8888/", url("_forumLink"));
             Assert.Equal("http://" + _s.Ip + ":8888/#register", url("_registerLink"));
         }
@@ -188,14 +185,14 @@ public class Jobs : IClassFixture<StandIns>
         string args = ClientFile("bin/AOgame.args.txt");
         File.Delete(args);
         Form1 f = Open();
-        Get<TextBox>(f, "_loginBox").Text = "tester";
-        Wait(() => Get<bool>(f, "_canPlay"));
-        Get<Button>(f, "button3").PerformClick();
+        Field<TextBox>(f, "_loginBox").Text = "tester";
+        Wait(() => Field<bool>(f, "_canPlay"));
+        Field<Button>(f, "button3").PerformClick();
         Wait(() => File.Exists(args), 30);
         Assert.StartsWith("args: -login tester", File.ReadAllText(args));
         Assert.Contains(_s.Ip + ":9340", File.ReadAllText(ClientFile("Profiles/accountServer.cfg")));
         StandIns.Sh("pkill -f ProdAllods/bin/AOgame.exe; true");
-        Get<Button>(f, "button1").PerformClick();
+        Field<Button>(f, "button1").PerformClick();
         Assert.True(f.IsDisposed);
     }
 
@@ -207,11 +204,10 @@ public class Jobs : IClassFixture<StandIns>
             Type mf = typeof(Form1).GetNestedType("ManifestFile", BindingFlags.NonPublic);
             object file = Activator.CreateInstance(mf, true);
             mf.GetField("path").SetValue(file, "data/absent.bin");
-            MethodInfo fetch = typeof(Form1).GetMethod("FetchRemoteFile", BindingFlags.NonPublic | BindingFlags.Instance);
             string local = ClientFile("data/absent.bin");
-            Assert.Equal("skip", fetch.Invoke(f, new object[] { _s.Ip, "/client/files", file, local, CancellationToken.None, null }));
+            Assert.Equal("skip", Call(f, "FetchRemoteFile", _s.Ip, "/client/files", file, local, CancellationToken.None, null));
             Assert.False(File.Exists(local));
-            Assert.StartsWith("download-fail", (string)fetch.Invoke(f, new object[] { "host.invalid", "/client/files", file, local, CancellationToken.None, null }));
+            Assert.StartsWith("download-fail", (string)Call(f, "FetchRemoteFile", "host.invalid", "/client/files", file, local, CancellationToken.None, null));
         }
     }
 }

@@ -7,13 +7,13 @@ using Xunit;
 
 public class RuleTests
 {
-    static object Call(object self, string name, params object[] args)
+    internal static object Call(object self, string name, params object[] args)
     {
         var m = typeof(Form1).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
         return m.Invoke(self, args);
     }
 
-    static T Field<T>(object o, string name)
+    internal static T Field<T>(object o, string name)
     {
         var t = o.GetType();
         var f = t.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
