@@ -90,7 +90,8 @@ namespace WindowsFormsApplication31
 
         /// <summary>
         /// Re-runs the files check and records whether the client's hook library is in place. While
-        /// no update runs, a failed check marks an update pending, so the play button offers it.
+        /// no update runs, a failed check marks an update pending, so the play button offers it. A
+        /// failed check also clears _integrityOk, so the next update hashes the files again.
         /// </summary>
         private void HookClientUpdate()
         {
@@ -99,6 +100,7 @@ namespace WindowsFormsApplication31
             _filesDetail = _files ? "" : detail;
             _hooks = FileAtLeast(Path.Combine(_bin, "HookDll.dll"), MinBinBytes["HookDll.dll"]);
             if (!_updating) _updatePending = !_files;
+            if (!_files) _integrityOk = false;
         }
 
         private void RecomputeCanPlay(bool online, bool files, bool hooks, bool gameRunning)
