@@ -319,14 +319,20 @@ namespace WindowsFormsApplication31
         }
 
         /// <summary>
-        /// A click on the language label toggles the language and returns before drag state is set,
-        /// so that click never moves the window.
+        /// A click on the language label toggles the language, and a Shift+click on the progress bar
+        /// starts a repair; both return before drag state is set, so they never move the window.
         /// </summary>
         private void Form1_MouseDown(object sender, MouseEventArgs e)
         {
             if (!_ui.Hides("lang") && _langFrame.Contains(e.Location))
             {
                 ToggleLang();
+                return;
+            }
+            // Shift+click on the progress bar starts the same repair as the hammer.
+            if ((ModifierKeys & Keys.Shift) != 0 && !_ui.Hides("bar") && ProgressHitRect().Contains(e.Location))
+            {
+                BeginIntegrityCheck(false);
                 return;
             }
 
