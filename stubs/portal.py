@@ -2,9 +2,9 @@
 """Stand-in for the gateway host the launcher talks to; not the real servers.
 
 Portal web on 8888: /launcher/news.json, /launcher/servers.json and /client/launcher.json
-are read from stubs/data/; /client/manifest.json is computed from the client folder given
-with --client, whose files are served under /client/files/ (HEAD and Range answered, 404
-for what is absent). Plain TCP listeners stand in for the front end (9322) and the account
+are read from stubs/data/ (or the folder given with --data); /client/manifest.json is
+computed from the client folder given with --client, whose files are served under
+/client/files/ (HEAD and Range answered, 404 for what is absent). Plain TCP listeners stand in for the front end (9322) and the account
 server (9340); --down PORT leaves one of them closed.
 """
 import argparse, hashlib, json, os, socket, threading
@@ -53,7 +53,7 @@ class Portal(BaseHTTPRequestHandler):
     def do_GET(self, body=True):
         path = self.path.split("?")[0]
         if path in ("/launcher/news.json", "/launcher/servers.json", "/client/launcher.json"):
-            return self.send(open(os.path.join(DATA, os.path.basename(path)), "rb").read(), body)
+            return self.send(open(os.path.join(self.server.data, os.path.basename(path)), "rb").read(), body)
         if path == "/client/manifest.json":
             return self.send(json.dumps(manifest(self.server.client, self.server.version)).encode(), body)
         if path.startswith("/client/files/"):
@@ -107,11 +107,12 @@ if __name__ == "__main__":
     ap = argparse.ArgumentParser()
     ap.add_argument("--client", required=True, help="client folder served as the update files")
     ap.add_argument("--version", default="1.0.0")
+    ap.add_argument("--data", default=DATA, help="folder of the news, servers and launcher feeds")
     ap.add_argument("--down", type=int, action="append", default=[], help="port to leave closed")
     a = ap.parse_args()
     for port in (9322, 9340):
         if port not in a.down:
             threading.Thread(target=listen, args=(port,), daemon=True).start()
     srv = ThreadingHTTPServer(("0.0.0.0", 8888), Portal)
-    srv.client, srv.version = a.client, a.version
+    srv.client, srv.version, srv.data = a.client, a.version, a.data
     srv.serve_forever()

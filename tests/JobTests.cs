@@ -29,7 +29,14 @@ public class StandIns : IDisposable
            "' && cp -a --sparse=always '" + Served + "' '" + Root + "'");
         Ip = Sh("hostname -I | awk '{print $1}'").Trim();
         File.WriteAllText(Path.Combine(Root, "Profiles", "gateway.ip"), Ip);
-        _portal = Process.Start("sh", "-c \"exec python3 '" + repo + "/stubs/portal.py' --client '" + Served + "' 2>/dev/null\"");
+        // The launcher feed names the test runner at the launcher's version, so an update finds
+        // the launcher current and goes on to the client files.
+        string data = Path.Combine(Here, "portal-data");
+        Sh("rm -rf '" + data + "' && cp -r '" + repo + "/stubs/data' '" + data + "'");
+        File.WriteAllText(Path.Combine(data, "launcher.json"), "{\"version\": \"" + Form1.LauncherVersion +
+            "\", \"exe\": \"" + Path.GetFileName(Application.ExecutablePath) + "\"}");
+        _portal = Process.Start("sh", "-c \"exec python3 '" + repo + "/stubs/portal.py' --client '" + Served +
+            "' --data '" + data + "' 2>/dev/null\"");
         Jobs.Wait(() => { try { using (new TcpClient(Ip, 8888)) return true; } catch { return false; } }, 10);
     }
 
@@ -131,6 +138,24 @@ public class Jobs : IClassFixture<StandIns>
         Assert.Equal("map 3\n", File.ReadAllText(ClientFile("data/Bin/Maps_3.bin")));
         Assert.Contains("block-sync data/Packs/World.pak · fetched 1/25 blocks", Log);
         Assert.Equal("", StandIns.Sh("cmp '" + ClientFile("data/Packs/World.pak") + "' '" + _s.Served + "/data/Packs/World.pak'"));
+    }
+
+    [Fact]
+    public void UpdateAfterAPassedCheckFetchesAFileRemovedSince()
+    {
+        using (Form1 f = Open())
+        {
+            Click(f, "repair");
+            Click(f, "repair");
+            Wait(() => !Field<bool>(f, "_updating"));
+            Assert.True(Field<bool>(f, "_integrityOk"), "passed");
+            File.Delete(ClientFile("bin/protect.dll"));
+            Wait(() => Field<bool>(f, "_updatePending"));
+            Field<Button>(f, "button7").PerformClick();
+            Wait(() => !Field<bool>(f, "_updating"));
+            Assert.False(Field<bool>(f, "_updatePending"), Field<string>(f, "_filesDetail"));
+        }
+        Assert.Equal(1 << 20, new FileInfo(ClientFile("bin/protect.dll")).Length);
     }
 
     [Fact]
