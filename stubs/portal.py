@@ -4,8 +4,9 @@
 Portal web on 8888: /launcher/news.json, /launcher/servers.json and /client/launcher.json
 are read from stubs/data/ (or the folder given with --data); /client/manifest.json is
 computed from the client folder given with --client, whose files are served under
-/client/files/ (HEAD and Range answered, 404 for what is absent). Plain TCP listeners stand in for the front end (9322) and the account
-server (9340); --down PORT leaves one of them closed.
+/client/files/ (HEAD and Range answered, 404 for what is absent). Plain TCP listeners stand
+in for the front end (9322) and the account server (9340); --down PORT leaves one of them
+closed.
 """
 import argparse, hashlib, json, os, socket, threading
 from datetime import datetime, timezone
