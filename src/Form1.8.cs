@@ -157,7 +157,7 @@ namespace WindowsFormsApplication31
                 // Manifest paths use '/', so they are converted to Windows separators before
                 // combining with the root.
                 string localPath = Path.Combine(FormOwner._root, f.path.Replace('/', '\\'));
-                if (!IsInsideRoot(FormOwner._root, localPath))
+                if (!IsUnderRoot(FormOwner._root, localPath))
                 {
                     FormOwner.Log("FAIL " + f.path + " path outside game folder");
                     Interlocked.Increment(ref failed);

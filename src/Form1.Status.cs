@@ -314,29 +314,28 @@ namespace WindowsFormsApplication31
         }
 
         /// <summary>
-        /// Fetches one manifest file to localPath: "ok", "skip" when the portal answers 404, or
-        /// "download-fail" and the reason. Cancellation is passed on to the caller.
+        /// Fetches one manifest file through a ManifestDownloader, which also marks its row on the
+        /// files tab during a repair: "ok", "skip" when the portal answers 404, or "download-fail".
+        /// Cancellation, and the failure of a file the client cannot run without, are passed on to
+        /// the caller.
         /// </summary>
         private string FetchRemoteFile(string host, string baseUrl, ManifestFile f, string localPath, CancellationToken cancel, Action<long> progress)
         {
-            try
+            ManifestDownloader d = new ManifestDownloader
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(localPath));
-                DownloadManifestFile(host, BuildFileUrl(host, baseUrl, f.path), localPath, f, 0, 1, cancel);
-                if (progress != null) progress(f.size);
-                return "ok";
-            }
-            catch (OperationCanceledException) { throw; }
-            catch (Exception ex)
-            {
-                if (IsNotFoundError(ex))
-                {
-                    Log("SKIP 404 " + f.path);
-                    return "skip";
-                }
-                Log("FAIL " + f.path + " " + ex.Message);
-                return "download-fail " + ex.Message;
-            }
+                ManifestData = new Manifest { baseUrl = baseUrl },
+                totalN = 1,
+                tally = new object(),
+                FormOwner = this,
+                host = host,
+                repair = _repairRunning,
+                cancel = cancel
+            };
+            d.DownloadFile(f, false);
+            if (d.skipped > 0) return "skip";
+            if (d.failed > 0) return "download-fail";
+            if (progress != null) progress(f.size);
+            return "ok";
         }
 
         /// <summary>

@@ -133,6 +133,9 @@ public class Jobs : IClassFixture<StandIns>
             Assert.True(Field<bool>(f, "_repairRunning"), "running");
             Wait(() => !Field<bool>(f, "_updating"));
             Assert.True(Field<bool>(f, "_files"), Field<string>(f, "_filesDetail") + "|" + Field<string>(f, "_ripStatus"));
+            var rows = Field<System.Collections.IList>(f, "_ripRows").Cast<object>().ToList();
+            Assert.Equal(3, rows.Count);
+            Assert.All(rows, r => Assert.Equal(0, r.GetType().GetField("StateId").GetValue(r)));
         }
         Assert.Equal(8192, new FileInfo(ClientFile("bin/HookDll.dll")).Length);
         Assert.Equal("map 3\n", File.ReadAllText(ClientFile("data/Bin/Maps_3.bin")));
