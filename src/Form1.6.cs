@@ -413,6 +413,7 @@ namespace WindowsFormsApplication31
                                 _updatePending = false;
                                 _integrityOk = true;
                                 _filesDetail = "";
+                                _statusHint = null;
                                 if (repair) _ripStatus = "Проверка завершена. Файлы в порядке.";
                                 HookClientUpdate();
                             }

@@ -128,8 +128,8 @@ namespace WindowsFormsApplication31
             else if (_updatePending) h = (eng ? "Update needed: " : "Нужно обновление: ") + _filesDetail;
             else if (_gameRunning) h = eng ? "The game is running." : "Игра запущена.";
             else h = eng ? "Server online. Ready to play." : "Сервер доступен. Можно играть.";
-            // A message set since the last status (saved settings, an update result) stays until
-            // the status itself changes.
+            // A message set since the last status (saved settings, a cancel or a failed update)
+            // stays until the status itself changes; a successful update clears _statusHint.
             if (h == _statusHint) return;
             _statusHint = h;
             _hint = SanitizeUserHint(h);
