@@ -611,6 +611,8 @@ namespace WindowsFormsApplication31
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
             using (var bg = new SolidBrush(RipBodyBack))
                 g.FillRectangle(bg, e.ClipRectangle);
+            // Rows are drawn in content coordinates, shifted by the panel's scroll offset.
+            g.TranslateTransform(_ripBody.AutoScrollPosition.X, _ripBody.AutoScrollPosition.Y);
 
             List<RipRow> rows;
             // Painting works on a copy made under the lock, so the lock is not held while drawing

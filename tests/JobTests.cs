@@ -122,7 +122,7 @@ public class Jobs : IClassFixture<StandIns>
     public void FilesCheckFindsAMissingFileAndRepairRefetchesItAndDamagedOnes()
     {
         File.Delete(ClientFile("bin/HookDll.dll"));
-        File.WriteAllText(ClientFile("data/Bin/Maps_3.bin"), "bad");
+        for (int i = 1; i <= 12; i++) File.WriteAllText(ClientFile("data/Bin/Maps_" + i + ".bin"), "bad");
         using (var w = File.OpenWrite(ClientFile("data/Packs/World.pak"))) { w.Position = 5000000; w.WriteByte(7); }
         using (Form1 f = Open())
         {
@@ -134,8 +134,23 @@ public class Jobs : IClassFixture<StandIns>
             Wait(() => !Field<bool>(f, "_updating"));
             Assert.True(Field<bool>(f, "_files"), Field<string>(f, "_filesDetail") + "|" + Field<string>(f, "_ripStatus"));
             var rows = Field<System.Collections.IList>(f, "_ripRows").Cast<object>().ToList();
-            Assert.Equal(3, rows.Count);
+            Assert.Equal(14, rows.Count);
             Assert.All(rows, r => Assert.Equal(0, r.GetType().GetField("StateId").GetValue(r)));
+            // More rows than the list shows: scrolling it down must show other rows.
+            var body = Field<Panel>(f, "_ripBody");
+            Func<string> shot = () =>
+            {
+                using (var b = new System.Drawing.Bitmap(body.Width, body.Height))
+                using (var ms = new MemoryStream())
+                {
+                    body.DrawToBitmap(b, new System.Drawing.Rectangle(0, 0, b.Width, b.Height));
+                    b.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                    return Convert.ToBase64String(ms.ToArray());
+                }
+            };
+            string top = shot();
+            body.AutoScrollPosition = new System.Drawing.Point(0, 1000);
+            Assert.NotEqual(top, shot());
         }
         Assert.Equal(8192, new FileInfo(ClientFile("bin/HookDll.dll")).Length);
         Assert.Equal("map 3\n", File.ReadAllText(ClientFile("data/Bin/Maps_3.bin")));
