@@ -189,6 +189,7 @@ namespace WindowsFormsApplication31
             var bat = Path.Combine(_bin, "apply-launcher.bat");
             var batText =
                 "@echo off\r\n" +
+                "chcp 65001 >nul\r\n" +
                 "set \"EXE=" + exe + "\"\r\n" +
                 "set \"NEW=" + tmpNew + "\"\r\n" +
                 "set \"EXENAME=" + curName + "\"\r\n" +
@@ -205,7 +206,7 @@ namespace WindowsFormsApplication31
                 "del /F /Q \"%NEW%\" >nul 2>&1\r\n" +
                 "start \"\" \"%EXE%\"\r\n" +
                 "del \"%~f0\" >nul 2>&1\r\n";
-            File.WriteAllText(bat, batText, System.Text.Encoding.ASCII);
+            File.WriteAllText(bat, batText, new System.Text.UTF8Encoding(false));
             Process.Start(new ProcessStartInfo
             {
                 FileName = bat,
@@ -278,6 +279,7 @@ namespace WindowsFormsApplication31
             var oldName = Path.GetFileName(oldExe);
             var batText =
                 "@echo off\r\n" +
+                "chcp 65001 >nul\r\n" +
                 "set \"OLD=" + oldExe + "\"\r\n" +
                 "set \"NEW=" + newExe + "\"\r\n" +
                 "set \"OLDNAME=" + oldName + "\"\r\n" +
@@ -289,7 +291,7 @@ namespace WindowsFormsApplication31
                 "  ren \"%OLD%\" \"%OLDNAME%.old\" >nul 2>&1\r\n" +
                 ")\r\n" +
                 "del \"%~f0\" >nul 2>&1\r\n";
-            File.WriteAllText(bat, batText, System.Text.Encoding.ASCII);
+            File.WriteAllText(bat, batText, new System.Text.UTF8Encoding(false));
             Process.Start(new ProcessStartInfo
             {
                 FileName = bat,

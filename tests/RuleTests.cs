@@ -71,6 +71,18 @@ public class RuleTests
         Assert.Equal("bin/WindowsFormsApplication31.exe", Field<string>(feed, "RelPath"));
         try { Assert.Null(Call(form, "ParseLauncherFeed", "{\"exe\":\"AOgame.exe\"}")); }
         catch (TargetInvocationException) { } // Log may need a form that was never built
+        // The handoff batch keeps a folder name with Cyrillic letters intact for cmd.
+        string dir = Path.Combine(Path.GetTempPath(), "Игры" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        typeof(Form1).GetField("_bin", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, dir);
+        string exe = Path.Combine(dir, "Лаунчер.exe");
+        File.WriteAllText(exe, "");
+        try { Call(form, "LaunchNewAndRetire", Path.Combine(dir, "old.exe"), exe); }
+        catch (TargetInvocationException) { } // no cmd here to start the batch
+        string bat = File.ReadAllText(Path.Combine(dir, "apply-launcher.bat"));
+        Assert.StartsWith("@echo off\r\nchcp 65001", bat);
+        Assert.Contains("set \"NEW=" + exe + "\"", bat);
+        Directory.Delete(dir, true);
     }
 
     [Fact]
