@@ -298,7 +298,8 @@ namespace WindowsFormsApplication31
         private static string UnescapeJson(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";
-            return s.Replace("\\\"", "\"").Replace("\\\\", "\\").Replace("\\n", "\n");
+            // One pass, so an escaped backslash is never read again as the start of another escape.
+            return Regex.Replace(s, "\\\\([\"\\\\/n])", m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value);
         }
 
         /// <summary>

@@ -360,6 +360,8 @@ namespace WindowsFormsApplication31
             return false;
         }
 
+        // One caller at a time, so a concurrent connection never reads the cleared address.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         static IPAddress OutboundBindAddress(string host) {
             int now = Environment.TickCount;
             if (_bindStamp != int.MinValue && now - _bindStamp < 30000) { return _bindIp; }

@@ -555,6 +555,7 @@ namespace WindowsFormsApplication31
                         PrefsSkin("select_li_right");
                     };
                     row.MouseLeave += (s, e) => { row.BackColor = Color.Transparent; };
+                    row.Disposed += (s, e) => row.Font.Dispose();
                     list.Controls.Add(row);
                 }
                 _drop.Controls.Add(list);
