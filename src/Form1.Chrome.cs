@@ -146,12 +146,12 @@ namespace WindowsFormsApplication31
             }
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void closeButton_Click(object sender, EventArgs e)
         {
             RequestExit();
         }
 
-        private void button2_Click(object sender, EventArgs e)
+        private void minimizeButton_Click(object sender, EventArgs e)
         {
             WindowState = FormWindowState.Minimized;
         }
@@ -160,7 +160,7 @@ namespace WindowsFormsApplication31
         /// Starts an update only when one is pending and no update or check is already running, so
         /// repeated clicks do nothing while busy.
         /// </summary>
-        private void button7_Click(object sender, EventArgs e)
+        private void updateButton_Click(object sender, EventArgs e)
         {
             if (_updatePending && !_updating && !_checking)
                 StartUpdate(false, false);
@@ -171,7 +171,7 @@ namespace WindowsFormsApplication31
         /// pending update, or play. The order matters, because a pending flag may still be set
         /// while an update is running.
         /// </summary>
-        private void button3_Click(object sender, EventArgs e)
+        private void playButton_Click(object sender, EventArgs e)
         {
             if (_updating)
             {
@@ -188,17 +188,17 @@ namespace WindowsFormsApplication31
             Play();
         }
 
-        private void button4_Click(object sender, EventArgs e)
+        private void forumButton_Click(object sender, EventArgs e)
         {
             OpenPortal(_forumLink);
         }
 
-        private void button5_Click(object sender, EventArgs e)
+        private void registerButton_Click(object sender, EventArgs e)
         {
             OpenPortal(_registerLink);
         }
 
-        private void button6_Click(object sender, EventArgs e)
+        private void accountButton_Click(object sender, EventArgs e)
         {
             OpenPortal(_accountLink);
         }
@@ -207,113 +207,113 @@ namespace WindowsFormsApplication31
         /// MouseEnter and MouseHover set the same hover image, so the button shows hover at once
         /// and again after the hover delay.
         /// </summary>
-        private void button1_MouseEnter(object sender, EventArgs e)
+        private void closeButton_MouseEnter(object sender, EventArgs e)
         {
-            button1.BackgroundImage = Skin("close", "hover");
+            closeButton.BackgroundImage = Skin("close", "hover");
         }
 
-        private void button1_MouseDown(object sender, MouseEventArgs e)
+        private void closeButton_MouseDown(object sender, MouseEventArgs e)
         {
-            button1.BackgroundImage = Skin("close", "down");
+            closeButton.BackgroundImage = Skin("close", "down");
         }
 
-        private void button1_MouseHover(object sender, EventArgs e)
+        private void closeButton_MouseHover(object sender, EventArgs e)
         {
-            button1.BackgroundImage = Skin("close", "hover");
+            closeButton.BackgroundImage = Skin("close", "hover");
         }
 
-        private void button1_MouseLeave(object sender, EventArgs e)
+        private void closeButton_MouseLeave(object sender, EventArgs e)
         {
             // Falls back to the base close image when no "noactive" variant exists, because Skin
             // returns null for a missing image here.
-            button1.BackgroundImage = Skin("close", "noactive") ?? Skin("close");
+            closeButton.BackgroundImage = Skin("close", "noactive") ?? Skin("close");
         }
 
-        private void button2_MouseDown(object sender, MouseEventArgs e)
+        private void minimizeButton_MouseDown(object sender, MouseEventArgs e)
         {
-            button2.BackgroundImage = Skin("down", "down");
+            minimizeButton.BackgroundImage = Skin("down", "down");
         }
 
-        private void button2_MouseEnter(object sender, EventArgs e)
+        private void minimizeButton_MouseEnter(object sender, EventArgs e)
         {
-            button2.BackgroundImage = Skin("down", "hover");
+            minimizeButton.BackgroundImage = Skin("down", "hover");
         }
 
-        private void button2_MouseHover(object sender, EventArgs e)
+        private void minimizeButton_MouseHover(object sender, EventArgs e)
         {
-            button2.BackgroundImage = Skin("down", "hover");
+            minimizeButton.BackgroundImage = Skin("down", "hover");
         }
 
-        private void button2_MouseLeave(object sender, EventArgs e)
+        private void minimizeButton_MouseLeave(object sender, EventArgs e)
         {
-            button2.BackgroundImage = Skin("down", "noactive") ?? Skin("down");
+            minimizeButton.BackgroundImage = Skin("down", "noactive") ?? Skin("down");
         }
 
         /// <summary>
-        /// The pressed image follows the same priority as button3_Click, except that the update
+        /// The pressed image follows the same priority as playButton_Click, except that the update
         /// image also requires that the game is not running. If no case matches, the image stays as
         /// it is.
         /// </summary>
-        private void button3_MouseDown(object sender, MouseEventArgs e)
+        private void playButton_MouseDown(object sender, MouseEventArgs e)
         {
             if (_updating)
             {
                 // Tries the "super_cancel" image first and falls back to the plain "cancel" image.
-                button3.BackgroundImage = Skin("super_cancel", "down") ?? Skin("cancel", "down");
+                playButton.BackgroundImage = Skin("super_cancel", "down") ?? Skin("cancel", "down");
                 return;
             }
 
             if (_updatePending && !_checking && !_playing)
             {
-                button3.BackgroundImage = Skin("update", "down");
+                playButton.BackgroundImage = Skin("update", "down");
                 return;
             }
 
             if (_canPlay)
-                button3.BackgroundImage = Skin("play", "down");
+                playButton.BackgroundImage = Skin("play", "down");
         }
 
-        private void button3_MouseEnter(object sender, EventArgs e)
+        private void playButton_MouseEnter(object sender, EventArgs e)
         {
             if (_updating)
             {
-                button3.BackgroundImage = Skin("super_cancel", "hover") ?? Skin("cancel", "hover");
+                playButton.BackgroundImage = Skin("super_cancel", "hover") ?? Skin("cancel", "hover");
                 return;
             }
 
             if (_updatePending && !_checking && !_playing)
             {
-                button3.BackgroundImage = Skin("update", "hover");
+                playButton.BackgroundImage = Skin("update", "hover");
                 return;
             }
 
             if (_canPlay)
-                button3.BackgroundImage = Skin("play", "hover");
+                playButton.BackgroundImage = Skin("play", "hover");
         }
 
-        private void button3_MouseHover(object sender, EventArgs e)
+        private void playButton_MouseHover(object sender, EventArgs e)
         {
             if (_updating)
             {
-                button3.BackgroundImage = Skin("super_cancel", "hover") ?? Skin("cancel", "hover");
+                playButton.BackgroundImage = Skin("super_cancel", "hover") ?? Skin("cancel", "hover");
                 return;
             }
 
             if (_updatePending && !_checking && !_playing)
             {
-                button3.BackgroundImage = Skin("update", "hover");
+                playButton.BackgroundImage = Skin("update", "hover");
                 return;
             }
 
             if (_canPlay)
-                button3.BackgroundImage = Skin("play", "hover");
+                playButton.BackgroundImage = Skin("play", "hover");
         }
 
         /// <summary>
         /// Leaving the button restores the image that matches the current state through
         /// ApplyPlayButtonState, not a fixed image.
         /// </summary>
-        private void button3_MouseLeave(object sender, EventArgs e)
+        private void playButton_MouseLeave(object sender, EventArgs e)
         {
             ApplyPlayButtonState();
         }
@@ -361,91 +361,91 @@ namespace WindowsFormsApplication31
             }
         }
 
-        private void button4_MouseDown(object sender, MouseEventArgs e)
+        private void forumButton_MouseDown(object sender, MouseEventArgs e)
         {
-            button4.BackgroundImage = Skin("forum", "down");
+            forumButton.BackgroundImage = Skin("forum", "down");
         }
 
-        private void button4_MouseEnter(object sender, EventArgs e)
+        private void forumButton_MouseEnter(object sender, EventArgs e)
         {
-            button4.BackgroundImage = Skin("forum", "hover");
+            forumButton.BackgroundImage = Skin("forum", "hover");
         }
 
-        private void button4_MouseHover(object sender, EventArgs e)
+        private void forumButton_MouseHover(object sender, EventArgs e)
         {
-            button4.BackgroundImage = Skin("forum", "hover");
+            forumButton.BackgroundImage = Skin("forum", "hover");
         }
 
-        private void button4_MouseLeave(object sender, EventArgs e)
+        private void forumButton_MouseLeave(object sender, EventArgs e)
         {
             // Unlike the close and minimize buttons, the portal buttons return straight to the
             // base image on leave, with no "noactive" variant.
-            button4.BackgroundImage = Skin("forum");
+            forumButton.BackgroundImage = Skin("forum");
         }
 
-        private void button5_MouseDown(object sender, MouseEventArgs e)
+        private void registerButton_MouseDown(object sender, MouseEventArgs e)
         {
-            button5.BackgroundImage = Skin("registration", "down");
+            registerButton.BackgroundImage = Skin("registration", "down");
         }
 
-        private void button5_MouseEnter(object sender, EventArgs e)
+        private void registerButton_MouseEnter(object sender, EventArgs e)
         {
-            button5.BackgroundImage = Skin("registration", "hover");
+            registerButton.BackgroundImage = Skin("registration", "hover");
         }
 
-        private void button5_MouseHover(object sender, EventArgs e)
+        private void registerButton_MouseHover(object sender, EventArgs e)
         {
-            button5.BackgroundImage = Skin("registration", "hover");
+            registerButton.BackgroundImage = Skin("registration", "hover");
         }
 
-        private void button5_MouseLeave(object sender, EventArgs e)
+        private void registerButton_MouseLeave(object sender, EventArgs e)
         {
-            button5.BackgroundImage = Skin("registration");
+            registerButton.BackgroundImage = Skin("registration");
         }
 
-        private void button6_MouseDown(object sender, MouseEventArgs e)
+        private void accountButton_MouseDown(object sender, MouseEventArgs e)
         {
-            button6.BackgroundImage = Skin("account", "down");
+            accountButton.BackgroundImage = Skin("account", "down");
         }
 
-        private void button6_MouseEnter(object sender, EventArgs e)
+        private void accountButton_MouseEnter(object sender, EventArgs e)
         {
-            button6.BackgroundImage = Skin("account", "hover");
+            accountButton.BackgroundImage = Skin("account", "hover");
         }
 
-        private void button6_MouseHover(object sender, EventArgs e)
+        private void accountButton_MouseHover(object sender, EventArgs e)
         {
-            button6.BackgroundImage = Skin("account", "hover");
+            accountButton.BackgroundImage = Skin("account", "hover");
         }
 
-        private void button6_MouseLeave(object sender, EventArgs e)
+        private void accountButton_MouseLeave(object sender, EventArgs e)
         {
-            button6.BackgroundImage = Skin("account");
+            accountButton.BackgroundImage = Skin("account");
         }
 
         /// <summary>
-        /// While an update runs, button7 keeps its disabled look, so press and hover images are not
+        /// While an update runs, updateButton keeps its disabled look, so press and hover images are not
         /// applied.
         /// </summary>
-        private void button7_MouseDown(object sender, MouseEventArgs e)
+        private void updateButton_MouseDown(object sender, MouseEventArgs e)
         {
-            if (!_updating) button7.BackgroundImage = Skin("ok", "down");
+            if (!_updating) updateButton.BackgroundImage = Skin("ok", "down");
         }
 
-        private void button7_MouseEnter(object sender, EventArgs e)
+        private void updateButton_MouseEnter(object sender, EventArgs e)
         {
-            if (!_updating) button7.BackgroundImage = Skin("ok", "hover");
+            if (!_updating) updateButton.BackgroundImage = Skin("ok", "hover");
         }
 
-        private void button7_MouseHover(object sender, EventArgs e)
+        private void updateButton_MouseHover(object sender, EventArgs e)
         {
-            if (!_updating) button7.BackgroundImage = Skin("ok", "hover");
+            if (!_updating) updateButton.BackgroundImage = Skin("ok", "hover");
         }
 
-        private void button7_MouseLeave(object sender, EventArgs e)
+        private void updateButton_MouseLeave(object sender, EventArgs e)
         {
             // On leave, the disabled image is shown during an update and the normal one otherwise.
-            button7.BackgroundImage = _updating ? Skin("ok", "disabled") : Skin("ok");
+            updateButton.BackgroundImage = _updating ? Skin("ok", "disabled") : Skin("ok");
         }
 
         private void Form1_Load(object sender, EventArgs e)

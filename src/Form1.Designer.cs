@@ -17,146 +17,146 @@ namespace WindowsFormsApplication31
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            this.button1 = new System.Windows.Forms.Button();
-            this.button2 = new System.Windows.Forms.Button();
-            this.button3 = new System.Windows.Forms.Button();
-            this.button4 = new System.Windows.Forms.Button();
-            this.button5 = new System.Windows.Forms.Button();
-            this.button6 = new System.Windows.Forms.Button();
-            this.button7 = new System.Windows.Forms.Button();
+            this.closeButton = new System.Windows.Forms.Button();
+            this.minimizeButton = new System.Windows.Forms.Button();
+            this.playButton = new System.Windows.Forms.Button();
+            this.forumButton = new System.Windows.Forms.Button();
+            this.registerButton = new System.Windows.Forms.Button();
+            this.accountButton = new System.Windows.Forms.Button();
+            this.updateButton = new System.Windows.Forms.Button();
             this.SuspendLayout();
             // 
-            // button1
+            // closeButton
             // 
-            this.button1.BackColor = System.Drawing.Color.Transparent;
-            this.button1.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
-            this.button1.FlatAppearance.BorderSize = 0;
-            this.button1.FlatAppearance.MouseDownBackColor = System.Drawing.Color.Transparent;
-            this.button1.FlatAppearance.MouseOverBackColor = System.Drawing.Color.Transparent;
-            this.button1.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-            this.button1.Name = "button1";
-            this.button1.TabStop = false;
-            this.button1.UseVisualStyleBackColor = false;
-            this.button1.Click += new System.EventHandler(this.button1_Click);
-            this.button1.MouseDown += new System.Windows.Forms.MouseEventHandler(this.button1_MouseDown);
-            this.button1.MouseEnter += new System.EventHandler(this.button1_MouseEnter);
-            this.button1.MouseHover += new System.EventHandler(this.button1_MouseHover);
-            this.button1.MouseLeave += new System.EventHandler(this.button1_MouseLeave);
+            this.closeButton.BackColor = System.Drawing.Color.Transparent;
+            this.closeButton.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
+            this.closeButton.FlatAppearance.BorderSize = 0;
+            this.closeButton.FlatAppearance.MouseDownBackColor = System.Drawing.Color.Transparent;
+            this.closeButton.FlatAppearance.MouseOverBackColor = System.Drawing.Color.Transparent;
+            this.closeButton.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
+            this.closeButton.Name = "closeButton";
+            this.closeButton.TabStop = false;
+            this.closeButton.UseVisualStyleBackColor = false;
+            this.closeButton.Click += new System.EventHandler(this.closeButton_Click);
+            this.closeButton.MouseDown += new System.Windows.Forms.MouseEventHandler(this.closeButton_MouseDown);
+            this.closeButton.MouseEnter += new System.EventHandler(this.closeButton_MouseEnter);
+            this.closeButton.MouseHover += new System.EventHandler(this.closeButton_MouseHover);
+            this.closeButton.MouseLeave += new System.EventHandler(this.closeButton_MouseLeave);
             // 
-            // button2
+            // minimizeButton
             // 
-            this.button2.BackColor = System.Drawing.Color.Transparent;
-            this.button2.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
-            this.button2.FlatAppearance.BorderSize = 0;
-            this.button2.FlatAppearance.MouseDownBackColor = System.Drawing.Color.Transparent;
-            this.button2.FlatAppearance.MouseOverBackColor = System.Drawing.Color.Transparent;
-            this.button2.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-            this.button2.Name = "button2";
-            this.button2.TabStop = false;
-            this.button2.UseVisualStyleBackColor = false;
-            this.button2.Click += new System.EventHandler(this.button2_Click);
-            this.button2.MouseDown += new System.Windows.Forms.MouseEventHandler(this.button2_MouseDown);
-            this.button2.MouseEnter += new System.EventHandler(this.button2_MouseEnter);
-            this.button2.MouseHover += new System.EventHandler(this.button2_MouseHover);
-            this.button2.MouseLeave += new System.EventHandler(this.button2_MouseLeave);
+            this.minimizeButton.BackColor = System.Drawing.Color.Transparent;
+            this.minimizeButton.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
+            this.minimizeButton.FlatAppearance.BorderSize = 0;
+            this.minimizeButton.FlatAppearance.MouseDownBackColor = System.Drawing.Color.Transparent;
+            this.minimizeButton.FlatAppearance.MouseOverBackColor = System.Drawing.Color.Transparent;
+            this.minimizeButton.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
+            this.minimizeButton.Name = "minimizeButton";
+            this.minimizeButton.TabStop = false;
+            this.minimizeButton.UseVisualStyleBackColor = false;
+            this.minimizeButton.Click += new System.EventHandler(this.minimizeButton_Click);
+            this.minimizeButton.MouseDown += new System.Windows.Forms.MouseEventHandler(this.minimizeButton_MouseDown);
+            this.minimizeButton.MouseEnter += new System.EventHandler(this.minimizeButton_MouseEnter);
+            this.minimizeButton.MouseHover += new System.EventHandler(this.minimizeButton_MouseHover);
+            this.minimizeButton.MouseLeave += new System.EventHandler(this.minimizeButton_MouseLeave);
             // 
-            // button3
+            // playButton
             // 
-            this.button3.BackColor = System.Drawing.Color.Transparent;
-            this.button3.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
-            this.button3.FlatAppearance.BorderSize = 0;
-            this.button3.FlatAppearance.MouseDownBackColor = System.Drawing.Color.Transparent;
-            this.button3.FlatAppearance.MouseOverBackColor = System.Drawing.Color.Transparent;
-            this.button3.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-            this.button3.Name = "button3";
-            this.button3.TabStop = false;
-            this.button3.UseVisualStyleBackColor = false;
-            this.button3.Click += new System.EventHandler(this.button3_Click);
-            this.button3.MouseDown += new System.Windows.Forms.MouseEventHandler(this.button3_MouseDown);
-            this.button3.MouseEnter += new System.EventHandler(this.button3_MouseEnter);
-            this.button3.MouseHover += new System.EventHandler(this.button3_MouseHover);
-            this.button3.MouseLeave += new System.EventHandler(this.button3_MouseLeave);
+            this.playButton.BackColor = System.Drawing.Color.Transparent;
+            this.playButton.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
+            this.playButton.FlatAppearance.BorderSize = 0;
+            this.playButton.FlatAppearance.MouseDownBackColor = System.Drawing.Color.Transparent;
+            this.playButton.FlatAppearance.MouseOverBackColor = System.Drawing.Color.Transparent;
+            this.playButton.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
+            this.playButton.Name = "playButton";
+            this.playButton.TabStop = false;
+            this.playButton.UseVisualStyleBackColor = false;
+            this.playButton.Click += new System.EventHandler(this.playButton_Click);
+            this.playButton.MouseDown += new System.Windows.Forms.MouseEventHandler(this.playButton_MouseDown);
+            this.playButton.MouseEnter += new System.EventHandler(this.playButton_MouseEnter);
+            this.playButton.MouseHover += new System.EventHandler(this.playButton_MouseHover);
+            this.playButton.MouseLeave += new System.EventHandler(this.playButton_MouseLeave);
             // 
-            // button4
+            // forumButton
             // 
-            this.button4.BackColor = System.Drawing.Color.Transparent;
-            this.button4.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
-            this.button4.FlatAppearance.BorderSize = 0;
-            this.button4.FlatAppearance.MouseDownBackColor = System.Drawing.Color.Transparent;
-            this.button4.FlatAppearance.MouseOverBackColor = System.Drawing.Color.Transparent;
-            this.button4.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-            this.button4.Name = "button4";
-            this.button4.TabStop = false;
-            this.button4.UseVisualStyleBackColor = false;
-            this.button4.Click += new System.EventHandler(this.button4_Click);
-            this.button4.MouseDown += new System.Windows.Forms.MouseEventHandler(this.button4_MouseDown);
-            this.button4.MouseEnter += new System.EventHandler(this.button4_MouseEnter);
-            this.button4.MouseHover += new System.EventHandler(this.button4_MouseHover);
-            this.button4.MouseLeave += new System.EventHandler(this.button4_MouseLeave);
+            this.forumButton.BackColor = System.Drawing.Color.Transparent;
+            this.forumButton.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
+            this.forumButton.FlatAppearance.BorderSize = 0;
+            this.forumButton.FlatAppearance.MouseDownBackColor = System.Drawing.Color.Transparent;
+            this.forumButton.FlatAppearance.MouseOverBackColor = System.Drawing.Color.Transparent;
+            this.forumButton.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
+            this.forumButton.Name = "forumButton";
+            this.forumButton.TabStop = false;
+            this.forumButton.UseVisualStyleBackColor = false;
+            this.forumButton.Click += new System.EventHandler(this.forumButton_Click);
+            this.forumButton.MouseDown += new System.Windows.Forms.MouseEventHandler(this.forumButton_MouseDown);
+            this.forumButton.MouseEnter += new System.EventHandler(this.forumButton_MouseEnter);
+            this.forumButton.MouseHover += new System.EventHandler(this.forumButton_MouseHover);
+            this.forumButton.MouseLeave += new System.EventHandler(this.forumButton_MouseLeave);
             // 
-            // button5
+            // registerButton
             // 
-            this.button5.BackColor = System.Drawing.Color.Transparent;
-            this.button5.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
-            this.button5.FlatAppearance.BorderSize = 0;
-            this.button5.FlatAppearance.MouseDownBackColor = System.Drawing.Color.Transparent;
-            this.button5.FlatAppearance.MouseOverBackColor = System.Drawing.Color.Transparent;
-            this.button5.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-            this.button5.Name = "button5";
-            this.button5.TabStop = false;
-            this.button5.UseVisualStyleBackColor = false;
-            this.button5.Click += new System.EventHandler(this.button5_Click);
-            this.button5.MouseDown += new System.Windows.Forms.MouseEventHandler(this.button5_MouseDown);
-            this.button5.MouseEnter += new System.EventHandler(this.button5_MouseEnter);
-            this.button5.MouseHover += new System.EventHandler(this.button5_MouseHover);
-            this.button5.MouseLeave += new System.EventHandler(this.button5_MouseLeave);
+            this.registerButton.BackColor = System.Drawing.Color.Transparent;
+            this.registerButton.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
+            this.registerButton.FlatAppearance.BorderSize = 0;
+            this.registerButton.FlatAppearance.MouseDownBackColor = System.Drawing.Color.Transparent;
+            this.registerButton.FlatAppearance.MouseOverBackColor = System.Drawing.Color.Transparent;
+            this.registerButton.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
+            this.registerButton.Name = "registerButton";
+            this.registerButton.TabStop = false;
+            this.registerButton.UseVisualStyleBackColor = false;
+            this.registerButton.Click += new System.EventHandler(this.registerButton_Click);
+            this.registerButton.MouseDown += new System.Windows.Forms.MouseEventHandler(this.registerButton_MouseDown);
+            this.registerButton.MouseEnter += new System.EventHandler(this.registerButton_MouseEnter);
+            this.registerButton.MouseHover += new System.EventHandler(this.registerButton_MouseHover);
+            this.registerButton.MouseLeave += new System.EventHandler(this.registerButton_MouseLeave);
             // 
-            // button6
+            // accountButton
             // 
-            this.button6.BackColor = System.Drawing.Color.Transparent;
-            this.button6.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
-            this.button6.FlatAppearance.BorderSize = 0;
-            this.button6.FlatAppearance.MouseDownBackColor = System.Drawing.Color.Transparent;
-            this.button6.FlatAppearance.MouseOverBackColor = System.Drawing.Color.Transparent;
-            this.button6.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-            this.button6.Name = "button6";
-            this.button6.TabStop = false;
-            this.button6.UseVisualStyleBackColor = false;
-            this.button6.Click += new System.EventHandler(this.button6_Click);
-            this.button6.MouseDown += new System.Windows.Forms.MouseEventHandler(this.button6_MouseDown);
-            this.button6.MouseEnter += new System.EventHandler(this.button6_MouseEnter);
-            this.button6.MouseHover += new System.EventHandler(this.button6_MouseHover);
-            this.button6.MouseLeave += new System.EventHandler(this.button6_MouseLeave);
+            this.accountButton.BackColor = System.Drawing.Color.Transparent;
+            this.accountButton.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
+            this.accountButton.FlatAppearance.BorderSize = 0;
+            this.accountButton.FlatAppearance.MouseDownBackColor = System.Drawing.Color.Transparent;
+            this.accountButton.FlatAppearance.MouseOverBackColor = System.Drawing.Color.Transparent;
+            this.accountButton.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
+            this.accountButton.Name = "accountButton";
+            this.accountButton.TabStop = false;
+            this.accountButton.UseVisualStyleBackColor = false;
+            this.accountButton.Click += new System.EventHandler(this.accountButton_Click);
+            this.accountButton.MouseDown += new System.Windows.Forms.MouseEventHandler(this.accountButton_MouseDown);
+            this.accountButton.MouseEnter += new System.EventHandler(this.accountButton_MouseEnter);
+            this.accountButton.MouseHover += new System.EventHandler(this.accountButton_MouseHover);
+            this.accountButton.MouseLeave += new System.EventHandler(this.accountButton_MouseLeave);
             // 
-            // button7
+            // updateButton
             // 
-            this.button7.BackColor = System.Drawing.Color.Transparent;
-            this.button7.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
-            this.button7.FlatAppearance.BorderSize = 0;
-            this.button7.FlatAppearance.MouseDownBackColor = System.Drawing.Color.Transparent;
-            this.button7.FlatAppearance.MouseOverBackColor = System.Drawing.Color.Transparent;
-            this.button7.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-            this.button7.Name = "button7";
-            this.button7.TabStop = false;
-            this.button7.UseVisualStyleBackColor = false;
-            this.button7.Click += new System.EventHandler(this.button7_Click);
-            this.button7.MouseDown += new System.Windows.Forms.MouseEventHandler(this.button7_MouseDown);
-            this.button7.MouseEnter += new System.EventHandler(this.button7_MouseEnter);
-            this.button7.MouseHover += new System.EventHandler(this.button7_MouseHover);
-            this.button7.MouseLeave += new System.EventHandler(this.button7_MouseLeave);
+            this.updateButton.BackColor = System.Drawing.Color.Transparent;
+            this.updateButton.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
+            this.updateButton.FlatAppearance.BorderSize = 0;
+            this.updateButton.FlatAppearance.MouseDownBackColor = System.Drawing.Color.Transparent;
+            this.updateButton.FlatAppearance.MouseOverBackColor = System.Drawing.Color.Transparent;
+            this.updateButton.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
+            this.updateButton.Name = "updateButton";
+            this.updateButton.TabStop = false;
+            this.updateButton.UseVisualStyleBackColor = false;
+            this.updateButton.Click += new System.EventHandler(this.updateButton_Click);
+            this.updateButton.MouseDown += new System.Windows.Forms.MouseEventHandler(this.updateButton_MouseDown);
+            this.updateButton.MouseEnter += new System.EventHandler(this.updateButton_MouseEnter);
+            this.updateButton.MouseHover += new System.EventHandler(this.updateButton_MouseHover);
+            this.updateButton.MouseLeave += new System.EventHandler(this.updateButton_MouseLeave);
             // 
             // Form1
             // 
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.BackColor = System.Drawing.Color.FromArgb(10, 20, 16);
             this.ClientSize = new System.Drawing.Size(748, 600);
-            this.Controls.Add(this.button1);
-            this.Controls.Add(this.button2);
-            this.Controls.Add(this.button3);
-            this.Controls.Add(this.button4);
-            this.Controls.Add(this.button5);
-            this.Controls.Add(this.button6);
-            this.Controls.Add(this.button7);
+            this.Controls.Add(this.closeButton);
+            this.Controls.Add(this.minimizeButton);
+            this.Controls.Add(this.playButton);
+            this.Controls.Add(this.forumButton);
+            this.Controls.Add(this.registerButton);
+            this.Controls.Add(this.accountButton);
+            this.Controls.Add(this.updateButton);
             this.ForeColor = System.Drawing.Color.FromArgb(232, 200, 90);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
             this.MaximizeBox = false;

@@ -100,7 +100,7 @@ namespace WindowsFormsApplication31
             {
                 if (_logo != null) _logo.BringToFront();
                 foreach (var b in _extraButtons) { if (b != null) b.BringToFront(); }
-                foreach (Control c in new Control[] { button1, button2, button3, button4, button5, button6, button7, _loginBox, _passBox, _loginBg, _passBg })
+                foreach (Control c in new Control[] { closeButton, minimizeButton, playButton, forumButton, registerButton, accountButton, updateButton, _loginBox, _passBox, _loginBg, _passBg })
                     if (c != null && c.Visible) c.BringToFront();
                 // The login and password boxes are raised again because _loginBg and _passBg come
                 // after them in the array above; without this the backgrounds would cover the

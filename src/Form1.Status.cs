@@ -110,11 +110,11 @@ namespace WindowsFormsApplication31
 
         private void ApplyPlayButtonState()
         {
-            if (_updating) button3.BackgroundImage = Skin("super_cancel") ?? Skin("cancel");
-            else if (_updatePending && !_checking && !_playing) button3.BackgroundImage = Skin("update");
-            else if (_canPlay) button3.BackgroundImage = Skin("play");
-            else button3.BackgroundImage = Skin("play", "disabled") ?? Skin("play");
-            button7.BackgroundImage = _updating ? Skin("ok", "disabled") : Skin("ok");
+            if (_updating) playButton.BackgroundImage = Skin("super_cancel") ?? Skin("cancel");
+            else if (_updatePending && !_checking && !_playing) playButton.BackgroundImage = Skin("update");
+            else if (_canPlay) playButton.BackgroundImage = Skin("play");
+            else playButton.BackgroundImage = Skin("play", "disabled") ?? Skin("play");
+            updateButton.BackgroundImage = _updating ? Skin("ok", "disabled") : Skin("ok");
         }
 
         private void ApplyStatusHint()

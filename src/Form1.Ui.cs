@@ -171,7 +171,7 @@ namespace WindowsFormsApplication31
                 case "account": OpenPortal(_accountLink); break;
                 case "patchnotes": OpenPortal(_patchnotesUrl); break;
                 case "license": OpenPortal(_licenseUrl); break;
-                case "play": button3_Click(this, EventArgs.Empty); break;
+                case "play": playButton_Click(this, EventArgs.Empty); break;
                 case "close": RequestExit(); break;
                 case "down": WindowState = FormWindowState.Minimized; break;
             }

@@ -338,7 +338,7 @@ namespace WindowsFormsApplication31
             _repairRunning = repair;
             _canPlay = false;
             _checking = false;
-            try { button7.BackgroundImage = WindowsFormsApplication31.Properties.Resources.ok_disabled; } catch { }
+            try { updateButton.BackgroundImage = WindowsFormsApplication31.Properties.Resources.ok_disabled; } catch { }
             ApplyPlayButtonState();
             ApplyAuthVisibility(_auth && frontEndOk && !_maintenance);
             if (repair)

@@ -195,13 +195,13 @@ namespace WindowsFormsApplication31
         private long _srvLastFeedUtc;
 
         private IContainer components;
-        private Button button1;
-        private Button button2;
-        private Button button3;
-        private Button button4;
-        private Button button5;
-        private Button button6;
-        private Button button7;
+        private Button closeButton;
+        private Button minimizeButton;
+        private Button playButton;
+        private Button forumButton;
+        private Button registerButton;
+        private Button accountButton;
+        private Button updateButton;
 
         private int _dlUiTick;
 
@@ -293,21 +293,21 @@ namespace WindowsFormsApplication31
             // Hides the auth fields until a status refresh decides the server is reachable.
             ApplyAuthVisibility(false);
 
-            button5.BackgroundImage = Skin("registration");
-            button6.BackgroundImage = Skin("account");
-            button4.BackgroundImage = Skin("forum");
+            registerButton.BackgroundImage = Skin("registration");
+            accountButton.BackgroundImage = Skin("account");
+            forumButton.BackgroundImage = Skin("forum");
             // Close and minimize prefer their "noactive" state image and fall back to the plain
             // skin.
-            button1.BackgroundImage = Skin("close", "noactive") ?? Skin("close");
-            button2.BackgroundImage = Skin("down", "noactive") ?? Skin("down");
-            button3.BackgroundImage = Skin("play");
-            button7.Visible = false;
+            closeButton.BackgroundImage = Skin("close", "noactive") ?? Skin("close");
+            minimizeButton.BackgroundImage = Skin("down", "noactive") ?? Skin("down");
+            playButton.BackgroundImage = Skin("play");
+            updateButton.Visible = false;
 
             // These sizes hold only until ApplyUi runs in the constructor, which resets the bounds
             // of the play, forum, registration and account buttons from the layout.
-            button3.Size = new Size(89, 88);
-            button3.BackgroundImageLayout = ImageLayout.Center;
-            foreach (Button b in new[] { button4, button5, button6 })
+            playButton.Size = new Size(89, 88);
+            playButton.BackgroundImageLayout = ImageLayout.Center;
+            foreach (Button b in new[] { forumButton, registerButton, accountButton })
             {
                 b.BackgroundImageLayout = ImageLayout.Center;
                 b.Size = new Size(105, 30);
@@ -315,7 +315,7 @@ namespace WindowsFormsApplication31
 
             {
                 ToolTip tip = new ToolTip();
-                tip.SetToolTip(button3, "Играть / Обновить (молоток = полная проверка)");
+                tip.SetToolTip(playButton, "Играть / Обновить (молоток = полная проверка)");
             }
         }
 
@@ -557,28 +557,28 @@ namespace WindowsFormsApplication31
 
             // Fixed buttons are placed unconditionally from the layout rectangles, overriding the
             // sizes set in BuildOfficialChrome.
-            button3.SetBounds(ui.Play.X, ui.Play.Y, ui.Play.Width, ui.Play.Height);
-            button7.SetBounds(ui.Update.X, ui.Update.Y, ui.Update.Width, ui.Update.Height);
-            button4.SetBounds(ui.ForumBtn.X, ui.ForumBtn.Y, ui.ForumBtn.Width, ui.ForumBtn.Height);
-            button5.SetBounds(ui.RegisterBtn.X, ui.RegisterBtn.Y, ui.RegisterBtn.Width, ui.RegisterBtn.Height);
-            button6.SetBounds(ui.AccountBtn.X, ui.AccountBtn.Y, ui.AccountBtn.Width, ui.AccountBtn.Height);
-            button1.SetBounds(ui.CloseBtn.X, ui.CloseBtn.Y, ui.CloseBtn.Width, ui.CloseBtn.Height);
-            button2.SetBounds(ui.MinBtn.X, ui.MinBtn.Y, ui.MinBtn.Width, ui.MinBtn.Height);
+            playButton.SetBounds(ui.Play.X, ui.Play.Y, ui.Play.Width, ui.Play.Height);
+            updateButton.SetBounds(ui.Update.X, ui.Update.Y, ui.Update.Width, ui.Update.Height);
+            forumButton.SetBounds(ui.ForumBtn.X, ui.ForumBtn.Y, ui.ForumBtn.Width, ui.ForumBtn.Height);
+            registerButton.SetBounds(ui.RegisterBtn.X, ui.RegisterBtn.Y, ui.RegisterBtn.Width, ui.RegisterBtn.Height);
+            accountButton.SetBounds(ui.AccountBtn.X, ui.AccountBtn.Y, ui.AccountBtn.Width, ui.AccountBtn.Height);
+            closeButton.SetBounds(ui.CloseBtn.X, ui.CloseBtn.Y, ui.CloseBtn.Width, ui.CloseBtn.Height);
+            minimizeButton.SetBounds(ui.MinBtn.X, ui.MinBtn.Y, ui.MinBtn.Width, ui.MinBtn.Height);
 
-            button3.Visible = !ui.Hides("play");
-            button7.Visible = !ui.Hides("update");
-            button4.Visible = !ui.Hides("forum");
-            button5.Visible = !ui.Hides("registration");
-            button6.Visible = !ui.Hides("account");
+            playButton.Visible = !ui.Hides("play");
+            updateButton.Visible = !ui.Hides("update");
+            forumButton.Visible = !ui.Hides("forum");
+            registerButton.Visible = !ui.Hides("registration");
+            accountButton.Visible = !ui.Hides("account");
 
-            button1.Visible = !ui.Hides("close");
-            button2.Visible = !ui.Hides("down");
-            ClipRound(button3);
+            closeButton.Visible = !ui.Hides("close");
+            minimizeButton.Visible = !ui.Hides("down");
+            ClipRound(playButton);
             // Only the play button is clipped round; the update button's region is cleared so it
             // stays rectangular.
-            button7.Region = null;
+            updateButton.Region = null;
             // While an update runs the update button shows its disabled image.
-            try { button7.BackgroundImage = _updating ? Skin("ok", "disabled") : Skin("ok"); }
+            try { updateButton.BackgroundImage = _updating ? Skin("ok", "disabled") : Skin("ok"); }
             catch { }
 
             _barRect = NormalizeBarRect(ui.Bar.Width > 0 ? ui.Bar : _barRect);

@@ -169,7 +169,7 @@ public class Jobs : IClassFixture<StandIns>
             Assert.True(Field<bool>(f, "_integrityOk"), "passed");
             File.Delete(ClientFile("bin/protect.dll"));
             Wait(() => Field<bool>(f, "_updatePending"));
-            Field<Button>(f, "button7").PerformClick();
+            Field<Button>(f, "updateButton").PerformClick();
             Wait(() => !Field<bool>(f, "_updating"));
             Assert.False(Field<bool>(f, "_updatePending"), Field<string>(f, "_filesDetail"));
         }
@@ -230,12 +230,12 @@ public class Jobs : IClassFixture<StandIns>
         Form1 f = Open();
         Field<TextBox>(f, "_loginBox").Text = "tester";
         Wait(() => Field<bool>(f, "_canPlay"));
-        Field<Button>(f, "button3").PerformClick();
+        Field<Button>(f, "playButton").PerformClick();
         Wait(() => File.Exists(args), 30);
         Assert.StartsWith("args: -login tester", File.ReadAllText(args));
         Assert.Contains(_s.Ip + ":9340", File.ReadAllText(ClientFile("Profiles/accountServer.cfg")));
         StandIns.Sh("pkill -f ProdAllods/bin/AOgame.exe; true");
-        Field<Button>(f, "button1").PerformClick();
+        Field<Button>(f, "closeButton").PerformClick();
         Assert.True(f.IsDisposed);
     }
 
