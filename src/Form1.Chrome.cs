@@ -338,14 +338,14 @@ namespace WindowsFormsApplication31
 
             // Stores the press point in client coordinates as the drag offset used by
             // Form1_MouseMove.
-            MouseMoveToggle = 1;
-            MValX = e.X;
-            MValY = e.Y;
+            _dragging = true;
+            _dragX = e.X;
+            _dragY = e.Y;
         }
 
         private void Form1_MouseUp(object sender, MouseEventArgs e)
         {
-            MouseMoveToggle = 0;
+            _dragging = false;
         }
 
         private void Form1_MouseMove(object sender, MouseEventArgs e)
@@ -353,11 +353,11 @@ namespace WindowsFormsApplication31
             // The hand cursor appears only over the visible language label, matching the click
             // area checked in Form1_MouseDown.
             Cursor = !_ui.Hides("lang") && _langFrame.Contains(e.Location) ? Cursors.Hand : Cursors.Default;
-            if (MouseMoveToggle == 1)
+            if (_dragging)
             {
                 // The new location is the cursor's screen position minus the stored offset, so the
                 // point that was grabbed stays under the cursor.
-                SetDesktopLocation(MousePosition.X - MValX, MousePosition.Y - MValY);
+                SetDesktopLocation(MousePosition.X - _dragX, MousePosition.Y - _dragY);
             }
         }
 
@@ -1069,7 +1069,7 @@ namespace WindowsFormsApplication31
             if (!_statusReady)
                 ApplyNewsOfflineState(false);
             else
-                ApplyNewsOfflineState(!_auth || !frontEndOk || _maintenance);
+                ApplyNewsOfflineState(!_auth || !_frontEnd || _maintenance);
             // Layout runs after the offline state is applied because it branches on _newsOffline.
             // The feed request comes after raising the chrome, so the panel is already in place
             // while news loads.

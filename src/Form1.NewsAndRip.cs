@@ -134,9 +134,9 @@ namespace WindowsFormsApplication31
             // _maintenanceFeed.
             SyncMaintenanceFlag();
 
-            // Online needs _auth, frontEndOk and no maintenance. The same value drives the play state,
+            // Online needs _auth, _frontEnd and no maintenance. The same value drives the play state,
             // the auth controls and the news mode, where offline is !online.
-            bool online = _auth && frontEndOk && !_maintenance;
+            bool online = _auth && _frontEnd && !_maintenance;
             RecomputeCanPlay(online, _files, _hooks, _gameRunning);
             ApplyStatusHint();
             ApplyAuthVisibility(online);
@@ -204,7 +204,7 @@ namespace WindowsFormsApplication31
                         // ApplyFeedMaintenance returns early when the flag is unchanged. The check
                         // below re-applies the online visual for that case.
                         ApplyFeedMaintenance(mf);
-                        if (_auth && frontEndOk && !_maintenance)
+                        if (_auth && _frontEnd && !_maintenance)
                             ApplyNewsBannerVisual(false);
                     });
                 }
@@ -716,16 +716,16 @@ namespace WindowsFormsApplication31
             // spaces and no leading space, so 1234567 gives "1 234 567" and 123 gives "123".
             if (n < 0) n = 0;
             string s = n.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            var sb = new System.Collections.Generic.List<char>();
+            var chars = new List<char>();
             int gappedDigits = 0;
             for (int i = s.Length - 1; i >= 0; i--)
             {
-                sb.Add(s[i]);
+                chars.Add(s[i]);
                 gappedDigits++;
-                if (gappedDigits == 3 && i > 0) { sb.Add(' '); gappedDigits = 0; }
+                if (gappedDigits == 3 && i > 0) { chars.Add(' '); gappedDigits = 0; }
             }
-            sb.Reverse();
-            return new string(sb.ToArray());
+            chars.Reverse();
+            return new string(chars.ToArray());
         }
     }
 }

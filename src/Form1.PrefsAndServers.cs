@@ -434,12 +434,12 @@ namespace WindowsFormsApplication31
             int bodyW = Math.Min(690, f.Width - HttpConnectionLimit);
             int bodyH = Math.Min(280, f.Height - 70);
             this._srvBody.SetBounds(innerPad, headTop, bodyW, bodyH);
-            int cS, cL, cT;
-            SrvColumns(bodyW, out cS, out cL, out cT);
+            int colServer, colLoad, colStatus;
+            SrvColumns(bodyW, out colServer, out colLoad, out colStatus);
             int headY = 39;
-            this._srvHeadName.SetBounds(innerPad, headY, cS, 20);
-            this._srvHeadLoad.SetBounds(innerPad + cS, headY, cL, 20);
-            this._srvHeadState.SetBounds(innerPad + cS + cL, headY, cT, 20);
+            this._srvHeadName.SetBounds(innerPad, headY, colServer, 20);
+            this._srvHeadLoad.SetBounds(innerPad + colServer, headY, colLoad, 20);
+            this._srvHeadState.SetBounds(innerPad + colServer + colLoad, headY, colStatus, 20);
             this._srvHeadName.TextAlign = ContentAlignment.MiddleLeft;
             this._srvHeadLoad.TextAlign = ContentAlignment.MiddleCenter;
             this._srvHeadState.TextAlign = ContentAlignment.MiddleLeft;
@@ -650,16 +650,16 @@ namespace WindowsFormsApplication31
                         if (r == null || string.IsNullOrEmpty(r.Host)) continue;
                         // The elapsed time covers both port checks of the row together.
                         Stopwatch sw = Stopwatch.StartNew();
-                        bool ok1 = PortOpen(r.Host, r.AccountPort);
-                        bool ok2 = PortOpen(r.Host, r.FePort);
+                        bool authOk = PortOpen(r.Host, r.AccountPort);
+                        bool feOk = PortOpen(r.Host, r.FePort);
                         sw.Stop();
                         lock (this._srvLock)
                         {
                             foreach (ShardRow ex in this._srvRows)
                             {
                                 if (!string.Equals(ex.Id, r.Id, StringComparison.OrdinalIgnoreCase)) continue;
-                                ex.AuthOk = ok1;
-                                ex.FeOk = ok2;
+                                ex.AuthOk = authOk;
+                                ex.FeOk = feOk;
                                 ex.LastProbeMs = sw.ElapsedMilliseconds;
                                 break;
                             }

@@ -50,14 +50,14 @@ namespace WindowsFormsApplication31
         private void ApplyStatus(bool auth, bool fe, bool portal, bool running)
         {
             _auth = auth;
-            frontEndOk = fe;
+            _frontEnd = fe;
             _portal = portal;
             // A client started by Play counts as running until it exits, also where the process
             // cannot be found by name.
             _gameRunning = running || _playing;
             _statusReady = true;
             HookClientUpdate();
-            bool online = _auth && frontEndOk && !_maintenance;
+            bool online = _auth && _frontEnd && !_maintenance;
             RecomputeCanPlay(online, _files, _hooks, _gameRunning);
             ApplyStatusHint();
             ApplyAuthVisibility(online);
@@ -124,7 +124,7 @@ namespace WindowsFormsApplication31
             string h;
             if (!_statusReady) h = eng ? "Checking server…" : "Проверка сервера…";
             else if (_maintenance) h = eng ? "Maintenance in progress." : "Идут технические работы.";
-            else if (!_auth || !frontEndOk) h = ServerUnavailableHint();
+            else if (!_auth || !_frontEnd) h = ServerUnavailableHint();
             else if (_updatePending) h = (eng ? "Update needed: " : "Нужно обновление: ") + _filesDetail;
             else if (_gameRunning) h = eng ? "The game is running." : "Игра запущена.";
             else h = eng ? "Server online. Ready to play." : "Сервер доступен. Можно играть.";
@@ -180,8 +180,8 @@ namespace WindowsFormsApplication31
                 g.FillRectangle(bg, e.ClipRectangle);
             List<ShardRow> rows;
             lock (_srvLock) rows = new List<ShardRow>(_srvRows);
-            int cS, cL, cT;
-            SrvColumns(_srvBody.ClientSize.Width, out cS, out cL, out cT);
+            int colServer, colLoad, colStatus;
+            SrvColumns(_srvBody.ClientSize.Width, out colServer, out colLoad, out colStatus);
             bool eng = _lang == "eng";
             const int rowH = 24;
             int y = 0;
@@ -192,17 +192,17 @@ namespace WindowsFormsApplication31
             {
                 foreach (ShardRow r in rows)
                 {
-                    TextRenderer.DrawText(g, r.Name ?? "", font, new Rectangle(10, y, cS - 14, rowH), SrvRowColor, flags);
+                    TextRenderer.DrawText(g, r.Name ?? "", font, new Rectangle(10, y, colServer - 14, rowH), SrvRowColor, flags);
                     // The load bar stays an empty track while the feed gives no load.
-                    Rectangle bar = new Rectangle(cS + 10, y + 8, cL - 20, 8);
+                    Rectangle bar = new Rectangle(colServer + 10, y + 8, colLoad - 20, 8);
                     g.FillRectangle(track, bar);
                     if (r.Load >= 0) g.FillRectangle(fill, bar.X, bar.Y, (int)(bar.Width * r.Load), bar.Height);
                     bool up = r.AuthOk && r.FeOk, part = r.AuthOk || r.FeOk;
                     using (SolidBrush led = new SolidBrush(up ? SrvLedGreen : part ? SrvLedYellow : SrvLedRed))
-                        g.FillEllipse(led, cS + cL + 4, y + 7, 10, 10);
+                        g.FillEllipse(led, colServer + colLoad + 4, y + 7, 10, 10);
                     string state = up ? (eng ? "Online" : "Онлайн") : part ? (eng ? "Partial" : "Частично") : (eng ? "Offline" : "Офлайн");
                     if (up) state += " · " + r.LastProbeMs + (eng ? " ms" : " мс");
-                    TextRenderer.DrawText(g, state, font, new Rectangle(cS + cL + 20, y, cT - 20, rowH), SrvRowColor, flags);
+                    TextRenderer.DrawText(g, state, font, new Rectangle(colServer + colLoad + 20, y, colStatus - 20, rowH), SrvRowColor, flags);
                     y += rowH;
                 }
             }

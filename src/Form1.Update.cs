@@ -340,7 +340,7 @@ namespace WindowsFormsApplication31
             _checking = false;
             try { updateButton.BackgroundImage = WindowsFormsApplication31.Properties.Resources.ok_disabled; } catch { }
             ApplyPlayButtonState();
-            ApplyAuthVisibility(_auth && frontEndOk && !_maintenance);
+            ApplyAuthVisibility(_auth && _frontEnd && !_maintenance);
             if (repair)
             {
                 ClearRipRows();
@@ -384,7 +384,7 @@ namespace WindowsFormsApplication31
                             else if (IsConnectivityFailure(ex.Message) || IsConnectivityFailure(fail))
                             {
                                 _auth = false;
-                                frontEndOk = false;
+                                _frontEnd = false;
                                 SetHint(ServerUnavailableHint());
                             }
                             else
@@ -428,7 +428,7 @@ namespace WindowsFormsApplication31
                             else if (IsConnectivityFailure(fail))
                             {
                                 _auth = false;
-                                frontEndOk = false;
+                                _frontEnd = false;
                                 _hint = ServerUnavailableHint();
                                 if (repair) _ripStatus = ServerUnavailableHint();
                             }
@@ -537,16 +537,16 @@ namespace WindowsFormsApplication31
             var toFetch = new List<ManifestFile>();
             var ripRows = new List<RipRow>();
             long totalBytes = 0;
-            int checked_ = 0;
+            int checkedCount = 0;
             int skipped = 0;
             foreach (var f in man.files)
             {
                 cancel.ThrowIfCancellationRequested();
-                checked_++;
+                checkedCount++;
                 if (f == null || string.IsNullOrEmpty(f.path)) continue;
                 if (ShouldSkipDownload(f.path)) continue;
-                ShowDownload("Проверка " + FileTail(f.path) + "  ·  " + checked_ + "/" + man.files.Count + "  ·  скачать " + toFetch.Count,
-                    man.files.Count > 0 ? (float)checked_ / man.files.Count : 0f, f.size >= 2 * 1024 * 1024);
+                ShowDownload("Проверка " + FileTail(f.path) + "  ·  " + checkedCount + "/" + man.files.Count + "  ·  скачать " + toFetch.Count,
+                    man.files.Count > 0 ? (float)checkedCount / man.files.Count : 0f, f.size >= 2 * 1024 * 1024);
                 var localPath = Path.Combine(_root, f.path.Replace('/', '\\'));
                 if (!IsUnderRoot(_root, localPath))
                 {
@@ -562,9 +562,9 @@ namespace WindowsFormsApplication31
                     skipped++;
                     if (repair)
                     {
-                        var statId = RipStateFromReason(missReason, false);
-                        UpsertRipRow(f.path, f.size, statId);
-                        ripRows.Add(new RipRow { Path = f.path.Replace('\\', '/'), Size = f.size, StateId = statId, StateText = RipStateText(statId) });
+                        var stateId = RipStateFromReason(missReason, false);
+                        UpsertRipRow(f.path, f.size, stateId);
+                        ripRows.Add(new RipRow { Path = f.path.Replace('\\', '/'), Size = f.size, StateId = stateId, StateText = RipStateText(stateId) });
                     }
                     continue;
                 }
@@ -572,9 +572,9 @@ namespace WindowsFormsApplication31
                 totalBytes += Math.Max(0, f.size);
                 if (repair)
                 {
-                    var rows = RipStateFromReason(missReason, exists);
-                    UpsertRipRow(f.path, f.size, rows);
-                    ripRows.Add(new RipRow { Path = f.path.Replace('\\', '/'), Size = f.size, StateId = rows, StateText = RipStateText(rows) });
+                    var stateId = RipStateFromReason(missReason, exists);
+                    UpsertRipRow(f.path, f.size, stateId);
+                    ripRows.Add(new RipRow { Path = f.path.Replace('\\', '/'), Size = f.size, StateId = stateId, StateText = RipStateText(stateId) });
                 }
             }
             cancel.ThrowIfCancellationRequested();

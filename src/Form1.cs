@@ -119,14 +119,15 @@ namespace WindowsFormsApplication31
         private bool _newsLocked, _hideNews, _hideAuth;
         private LauncherUi _ui = LauncherUi.Defaults();
         private readonly List<Button> _extraButtons = new List<Button>();
-        private bool _auth, frontEndOk, _portal, _files, _hooks, _gameRunning, _canPlay, _playing;
+        private bool _auth, _frontEnd, _portal, _files, _hooks, _gameRunning, _canPlay, _playing;
         private string _filesDetail = "";
         private volatile bool _integrityOk, _checking, _statusReady, _everServerOk;
         private int _statusProbeCount;
         private int _statusRefreshQueued;
         private volatile bool _updatePending, _updating, _repairRunning;
         private int _statusBusy;
-        private int MouseMoveToggle, MValX, MValY;
+        private bool _dragging;
+        private int _dragX, _dragY;
         private CancellationTokenSource _updateCts;
 
         private ContentTab _contentTab = ContentTab.News;
@@ -328,13 +329,13 @@ namespace WindowsFormsApplication31
         {
             // Both background boxes share the one Image instance; when the skin is missing they
             // stay empty and LayoutAuthFields uses the fixed input size.
-            Image a = Skin("input_a");
+            Image inputSkin = Skin("input_a");
             foreach (PictureBox picture in new[] { _loginBg, _passBg })
             {
                 picture.SizeMode = PictureBoxSizeMode.Normal;
                 picture.BackColor = Color.Transparent;
                 picture.BorderStyle = BorderStyle.None;
-                if (a != null) picture.Image = a;
+                if (inputSkin != null) picture.Image = inputSkin;
                 Controls.Add(picture);
             }
 
@@ -370,19 +371,19 @@ namespace WindowsFormsApplication31
             }
             // Example with frame at (100,200), no skin: inputs 148x23, login skin at (162,204),
             // password skin at 204+23+6=233.
-            int livX = f.X + AuthLabelCol;
+            int inputX = f.X + AuthLabelCol;
             int boxTop = f.Y + 4;
-            int pasY = f.Y + 4 + inputH + 6;
-            _loginBg.SetBounds(livX, boxTop, inputW, inputH);
-            _passBg.SetBounds(livX, pasY, inputW, inputH);
+            int passTop = f.Y + 4 + inputH + 6;
+            _loginBg.SetBounds(inputX, boxTop, inputW, inputH);
+            _passBg.SetBounds(inputX, passTop, inputW, inputH);
             // Nudge text fields to sit inside the input skin's recess.
             const int padL = 7, padT = 5, padR = 5, padB = 4;
             // Continuing the example: text width max(40,148-12)=136 and height max(12,23-9)=14, so
             // the login box sits at (169,209,136,14).
             int tw = Math.Max(40, inputW - padL - padR);
             int th = Math.Max(PbFillH, inputH - padT - padB);
-            _loginBox.SetBounds(livX + padL, boxTop + padT, tw, th);
-            _passBox.SetBounds(livX + padL, pasY + padT, tw, th);
+            _loginBox.SetBounds(inputX + padL, boxTop + padT, tw, th);
+            _passBox.SetBounds(inputX + padL, passTop + padT, tw, th);
             _loginBox.BringToFront();
             _passBox.BringToFront();
         }
@@ -549,7 +550,7 @@ namespace WindowsFormsApplication31
             LayoutAuthFields();
             // Auth fields are shown only when auth and front-end checks have passed and no
             // maintenance is active, subject to the rules in ApplyAuthVisibility.
-            ApplyAuthVisibility(_auth && frontEndOk && !_maintenance);
+            ApplyAuthVisibility(_auth && _frontEnd && !_maintenance);
 
             // Game size values below 640x480 are ignored and the previous size kept.
             if (ui.GameW >= 640) _gameW = ui.GameW;
