@@ -117,9 +117,9 @@ namespace WindowsFormsApplication31
                 {
                     int fit = line.Length;
                     // Characters are removed from the end until the substring fits the frame width
-                    // less PbFillH. The loop never goes below 20 characters, so a long unbroken
+                    // less 12 px. The loop never goes below 20 characters, so a long unbroken
                     // word is still drawn, even if it overflows.
-                    while (fit > 20 && g.MeasureString(line.Substring(0, fit), body).Width > frame.Width - PbFillH)
+                    while (fit > 20 && g.MeasureString(line.Substring(0, fit), body).Width > frame.Width - 12)
                         fit--;
                     if (fit < line.Length)
                     {
@@ -691,41 +691,42 @@ namespace WindowsFormsApplication31
 
         /// <summary>
         /// Gives the rectangle that the bar is drawn in. An empty bar becomes a fixed default
-        /// rectangle. A bar at least 300 wide but shorter than HttpConnectionLimit is moved up by
-        /// PbInsetL (not above 0) and set to 34 px high. Any other bar is returned unchanged.
+        /// rectangle. A bar at least 300 wide but shorter than 24 is moved up by
+        /// 11 px (not above 0) and set to 34 px high. Any other bar is returned unchanged.
         /// </summary>
         private static Rectangle NormalizeBarRect(Rectangle bar)
         {
             if (bar.Width <= 0 || bar.Height <= 0)
                 return new Rectangle(186, 499, 376, 34);
-            if (bar.Height < HttpConnectionLimit && bar.Width >= 300)
-                return new Rectangle(bar.X, Math.Max(0, bar.Y - PbInsetL), bar.Width, 34);
+            if (bar.Height < 24 && bar.Width >= 300)
+                return new Rectangle(bar.X, Math.Max(0, bar.Y - 11), bar.Width, 34);
             return bar;
         }
 
         /// <summary>
-        /// Inner track of the main bar: inset PbInsetL on both sides and 10 px top and bottom,
+        /// Inner track of the main bar: inset PbInsetL on both sides and PbInsetT top and bottom,
         /// capped at PbFillW by PbFillH, and never smaller than 1×1.
         /// </summary>
         private Rectangle ProgressFillRect(Rectangle frame)
         {
             int left = frame.X + PbInsetL;
-            int top = frame.Y + 10;
+            int top = frame.Y + PbInsetT;
             int w = Math.Min(PbFillW, Math.Max(1, frame.Width - PbInsetL - PbInsetL));
-            int h = Math.Min(PbFillH, Math.Max(1, frame.Height - 10 - 10));
+            int h = Math.Min(PbFillH, Math.Max(1, frame.Height - PbInsetT - PbInsetT));
             return new Rectangle(left, top, w, h);
         }
 
         /// <summary>
-        /// The per-file bar is a fixed 7 px strip, 10 px in from the left and 9 px down. Its width
-        /// is the frame width less 10 and PbFillH, capped at PbFillW and at least 1.
+        /// The per-file bar is a fixed PbSmallH strip, PbSmallInsetL in from the left and
+        /// PbSmallInsetT down. Its width is the frame width less PbSmallInsetL and 12 px, capped at
+        /// PbFillW and at least 1.
         /// </summary>
         private Rectangle ProgressSmallRect(Rectangle frame)
         {
-            int left = frame.X + 10;
-            int top = frame.Y + 9;
-            int w = Math.Min(PbFillW, Math.Max(1, frame.Width - 10 - PbFillH));
-            return new Rectangle(left, top, w, 7);
+            int left = frame.X + PbSmallInsetL;
+            int top = frame.Y + PbSmallInsetT;
+            int w = Math.Min(PbFillW, Math.Max(1, frame.Width - PbSmallInsetL - 12));
+            return new Rectangle(left, top, w, PbSmallH);
         }
 
         private void DrawStatusLine(Graphics g, Font small, Rectangle bar)
@@ -772,7 +773,7 @@ namespace WindowsFormsApplication31
             {
                 // The fallback frame is a translucent fill with a one-pixel rim. The rim is drawn
                 // at width minus 1 and height minus 1 so it stays inside the frame.
-                using (var bg = new SolidBrush(Color.FromArgb(80, PbFillH, 20, 16)))
+                using (var bg = new SolidBrush(Color.FromArgb(80, 12, 20, 16)))
                     g.FillRectangle(bg, frame);
                 using (var rim = new Pen(Color.FromArgb(120, 100, 120, 110)))
                     g.DrawRectangle(rim, frame.X, frame.Y, frame.Width - 1, frame.Height - 1);
@@ -983,7 +984,7 @@ namespace WindowsFormsApplication31
                 listTop = pr.Height - textBlockH;
                 int stackH = Math.Max(80, listTop - 8);
 
-                int embW = Math.Min(pr.Width - HttpConnectionLimit, Math.Max(220, (int)(pr.Width * 0.48)));
+                int embW = Math.Min(pr.Width - 24, Math.Max(220, (int)(pr.Width * 0.48)));
                 int embH = stackH;
                 // Keeps the emblem's aspect ratio. For example, with embW 240 and a square emblem,
                 // embH would be 240; that exceeds a stackH of 232, so both become 232.
@@ -1028,7 +1029,7 @@ namespace WindowsFormsApplication31
 
             _newsListTop = listTop;
             _newsListW = listW;
-            _newsListHeader.Location = new Point(PbFillH, listTop + 8);
+            _newsListHeader.Location = new Point(12, listTop + 8);
             _newsListHeader.BringToFront();
 
             int lineY = listTop + 30;
@@ -1036,12 +1037,12 @@ namespace WindowsFormsApplication31
             // link takes the rest less an 8 px gap, but at least 40 px. Rows are 22 px apart,
             // starting 30 px below listTop. _newsDates must have at least as many entries as
             // _newsLinks.
-            int linkW = listW - HttpConnectionLimit;
+            int linkW = listW - 24;
             const int dateW = 78;
             for (int i = 0; i < _newsLinks.Count; i++)
             {
-                _newsLinks[i].SetBounds(PbFillH, lineY, Math.Max(40, linkW - dateW - 8), 18);
-                _newsDates[i].SetBounds(PbFillH + linkW - dateW, lineY, dateW, 18);
+                _newsLinks[i].SetBounds(12, lineY, Math.Max(40, linkW - dateW - 8), 18);
+                _newsDates[i].SetBounds(12 + linkW - dateW, lineY, dateW, 18);
                 _newsLinks[i].BringToFront();
                 _newsDates[i].BringToFront();
                 lineY += 22;

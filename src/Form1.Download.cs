@@ -130,7 +130,7 @@ namespace WindowsFormsApplication31
             string blockUrl = url;
             ManifestFile file = f;
             int fileIndex = index, fileCount = count;
-            ParallelOptions po = new ParallelOptions { MaxDegreeOfParallelism = 8, CancellationToken = cancel };
+            ParallelOptions po = new ParallelOptions { MaxDegreeOfParallelism = RangeParallelism, CancellationToken = cancel };
             Exception workerEx = null;
             using (FileStream partFs = new FileStream(part, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite)) {
                 try {
@@ -173,7 +173,7 @@ namespace WindowsFormsApplication31
             }
             ApplyMtime(part, f.mtimeUtc);
             ReplaceLocal(local, part);
-            Log("block-sync " + f.path + " · fetched " + stale.Count + "/" + total + " blocks parallel=" + 8);
+            Log("block-sync " + f.path + " · fetched " + stale.Count + "/" + total + " blocks parallel=" + RangeParallelism);
         }
 
         static void EnsureHttpPool() {
@@ -231,7 +231,7 @@ namespace WindowsFormsApplication31
             req.ReadWriteTimeout = 30 * 60 * 1000;
             req.KeepAlive = true;
             req.ProtocolVersion = HttpVersion.Version11;
-            req.UserAgent = "AllodsLauncher/4.5.85";
+            req.UserAgent = "AllodsLauncher/" + LauncherVersion;
             using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse()) {
                 if (resp.StatusCode != HttpStatusCode.PartialContent && resp.StatusCode != HttpStatusCode.OK) { throw new Exception("range status " + (int)resp.StatusCode); }
                 if (resp.StatusCode == HttpStatusCode.OK && resp.ContentLength > (end - start + 1) * 2) { throw new Exception("server ignores Range"); }
@@ -336,7 +336,7 @@ namespace WindowsFormsApplication31
                 ApplyBind(req);
                 req.Timeout = 4000;
                 req.ReadWriteTimeout = 4000;
-                req.UserAgent = "AllodsLauncher/4.5.85";
+                req.UserAgent = "AllodsLauncher/" + LauncherVersion;
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse()) {
                     return resp.StatusCode == HttpStatusCode.OK;
                 }
@@ -460,7 +460,7 @@ namespace WindowsFormsApplication31
             req.KeepAlive = true;
             req.ProtocolVersion = HttpVersion.Version11;
             req.ServicePoint.Expect100Continue = false;
-            req.UserAgent = "AllodsLauncher/4.5.85";
+            req.UserAgent = "AllodsLauncher/" + LauncherVersion;
             CancellationTokenRegistration reg = default(CancellationTokenRegistration);
             if (cancel.CanBeCanceled) {
                 reg = cancel.Register(delegate { try { req.Abort(); } catch { } });

@@ -59,8 +59,8 @@ namespace WindowsFormsApplication31
             public string Id;
             public string Name;
             public string Host;
-            public int AccountPort = 9340;
-            public int FePort = 9322;
+            public int AccountPort = Form1.AccountPort;
+            public int FePort = FrontEndPort;
             public bool AuthOk;
             public bool FeOk;
             /// <summary>

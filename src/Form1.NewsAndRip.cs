@@ -52,7 +52,7 @@ namespace WindowsFormsApplication31
                         _newsHost.Controls.Add(_newsBannerImage);
                     // Offline banner fills the whole news panel.
                     _newsBannerImage.SizeMode = PictureBoxSizeMode.StretchImage;
-                    _newsBannerImage.BackColor = Color.FromArgb(8, 14, PbFillH);
+                    _newsBannerImage.BackColor = Color.FromArgb(8, 14, 12);
                     _newsBannerImage.Image = _imgOfflineBanner;
                     // The banner stays hidden when no image is loaded, so only the dark back color
                     // shows.
@@ -223,7 +223,7 @@ namespace WindowsFormsApplication31
             req.Method = "GET";
             req.Timeout = 4000;
             req.ReadWriteTimeout = 4000;
-            req.UserAgent = "AllodsLauncher/4.5.85";
+            req.UserAgent = "AllodsLauncher/" + LauncherVersion;
             req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             // The StreamReader decodes UTF-8 unless a byte-order mark in the body says otherwise.
             using (var resp = (HttpWebResponse)req.GetResponse())
@@ -575,7 +575,7 @@ namespace WindowsFormsApplication31
             _ripHost.SetBounds(f.X, f.Y, f.Width, f.Height);
 
             _ripOuterBg.SetBounds(0, 0, f.Width, f.Height);
-            _ripTitle.SetBounds(0, 0, f.Width, AuthInputH);
+            _ripTitle.SetBounds(0, 0, f.Width, 23);
 
             // Inner list panel, inset from the outer border.
             int lx = 7, ly = 26;
@@ -585,14 +585,14 @@ namespace WindowsFormsApplication31
             _ripListBg.SetBounds(lx, ly, lw, lh);
 
             // Inside the inner panel: header row then scrollable file rows.
-            int innerX = PbFillH, innerY = 39;
+            int innerX = 12, innerY = 39;
             // The name and size widths must match those used in RipBody_Paint, so the headers line
             // up with the painted columns.
             int colName = 372, colSize = 142, colState = 155;
             _ripHeadName.SetBounds(innerX, innerY, colName, 20);
             _ripHeadSize.SetBounds(innerX + colName, innerY, colSize, 20);
             _ripHeadState.SetBounds(innerX + colName + colSize, innerY, colState, 20);
-            _ripBody.SetBounds(innerX, AuthLabelCol, Math.Min(690, f.Width - HttpConnectionLimit), 207);
+            _ripBody.SetBounds(innerX, 62, Math.Min(690, f.Width - 24), 207);
 
             // Footer strip under the list box; the cancel button sits at its right.
             int footerY = 286;

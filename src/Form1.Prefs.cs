@@ -619,7 +619,7 @@ namespace WindowsFormsApplication31
         }
 
         /// <summary>
-        /// Skinned square checkbox drawn as a PictureBox, sized AuthInputH on each side; every
+        /// Skinned square checkbox drawn as a PictureBox, sized 23 px on each side; every
         /// click flips Checked.
         /// </summary>
         private sealed class PrefsCheck : PictureBox
@@ -629,7 +629,7 @@ namespace WindowsFormsApplication31
 
             public PrefsCheck()
             {
-                Size = new Size(AuthInputH, AuthInputH);
+                Size = new Size(23, 23);
                 SizeMode = PictureBoxSizeMode.Normal;
                 BackColor = Color.Transparent;
                 Cursor = Cursors.Hand;
@@ -831,9 +831,9 @@ namespace WindowsFormsApplication31
 
                     int thumbH = 33;
                     // When the track is shorter than 33 px, the thumb shrinks to the track height,
-                    // but never below PbFillH.
+                    // but never below 12 px.
                     if (thumbH > trackH)
-                        thumbH = Math.Max(PbFillH, trackH);
+                        thumbH = Math.Max(12, trackH);
                     int travel = Math.Max(0, trackH - thumbH);
                     int thumbY = trackTop;
                     // The thumb moves in proportion to the value: height 200 gives a 168-px track

@@ -423,15 +423,15 @@ namespace WindowsFormsApplication31
                     this._newsFrame.Width, Math.Max(340, Math.Min(366, this._newsFrame.Height + 8)));
             this._srvHost.SetBounds(f.X, f.Y, f.Width, f.Height);
             this._srvOuterBg.SetBounds(0, 0, f.Width, f.Height);
-            this._srvTitle.SetBounds(0, 0, f.Width, AuthInputH);
+            this._srvTitle.SetBounds(0, 0, f.Width, 23);
             int outerPad = 7;
-            int listTop = AuthInputH + 3;
+            int listTop = 23 + 3;
             int listW = Math.Min(701, f.Width - 14);
             int listH = Math.Min(310, f.Height - 40);
             this._srvListBg.SetBounds(outerPad, listTop, listW, listH);
-            int innerPad = PbFillH;
-            int headTop = AuthLabelCol;
-            int bodyW = Math.Min(690, f.Width - HttpConnectionLimit);
+            int innerPad = 12;
+            int headTop = 62;
+            int bodyW = Math.Min(690, f.Width - 24);
             int bodyH = Math.Min(280, f.Height - 70);
             this._srvBody.SetBounds(innerPad, headTop, bodyW, bodyH);
             int colServer, colLoad, colStatus;
@@ -509,7 +509,7 @@ namespace WindowsFormsApplication31
                     using (WebClient wc = new WebClient())
                     {
                         wc.Encoding = Encoding.UTF8;
-                        wc.Headers[HttpRequestHeader.UserAgent] = "AllodsLauncher/4.5.85";
+                        wc.Headers[HttpRequestHeader.UserAgent] = "AllodsLauncher/" + LauncherVersion;
                         string json = wc.DownloadString(url);
                         this.ApplyServersJson(json, true);
                         // The timestamp is updated only on success, so after a failed download the

@@ -203,7 +203,7 @@ namespace WindowsFormsApplication31
                 BackColor = Color.Transparent,
                 Font = new Font("Tahoma", 9F, FontStyle.Bold),
                 Text = "Настройки",
-                Height = AuthInputH
+                Height = 23
             };
             _prefsScroll = new Panel
             {
@@ -609,14 +609,14 @@ namespace WindowsFormsApplication31
             EnsurePrefsPanel();
             Rectangle r = _newsFrame.Width > 40
                 ? _newsFrame
-                : new Rectangle(16, 100, 716, 358);
+                : DefaultNewsFrame;
             _prefsHost.SetBounds(r.X, r.Y, r.Width, r.Height);
             _prefsOuterBg.SetBounds(0, 0, r.Width, r.Height);
-            _prefsHeader.SetBounds(0, 0, r.Width, AuthInputH);
+            _prefsHeader.SetBounds(0, 0, r.Width, 23);
             int headerH = 27;
             int btnH = 36;
             int scrollH = Math.Max(80, r.Height - headerH - btnH - 4);
-            int scrollW = Math.Max(100, r.Width - PbFillH - 20 - 4);
+            int scrollW = Math.Max(100, r.Width - 12 - 20 - 4);
             _prefsScroll.SetBounds(6, headerH, scrollW, scrollH);
             // The scrollbar sits 2 pixels to the right of the scroll area and is 10 pixels
             // shorter, with at least 40 pixels of height.
@@ -630,9 +630,9 @@ namespace WindowsFormsApplication31
             int L = 20;
             // cx is the left edge of the control column. If the first formula leaves it left of
             // L+280, it is recomputed from the right edge and kept at least L+260.
-            int cx = Math.Min(400, scrollW - 229 - HttpConnectionLimit);
+            int cx = Math.Min(400, scrollW - 229 - 24);
             if (cx < L + 280) cx = Math.Max(L + 260, scrollW - 229 - 16);
-            int cy = HttpConnectionLimit;
+            int cy = 24;
             _prefsGfxTitle.Location = new Point(L - 3, cy);
             cy += 28;
             PlaceRow(_prefsFullscreenLbl, _prefsFullscreen, null, L, cx, ref cy);
@@ -659,7 +659,7 @@ namespace WindowsFormsApplication31
             int contentW = Math.Min(scrollW, _prefsBg.Image != null ? _prefsBg.Image.Width : 674);
             // The content height is the larger of the rows' bottom plus margin and the background
             // height, so the whole background image can always be scrolled to.
-            _prefsContentH = Math.Max(cy + HttpConnectionLimit, _prefsBg.Image != null ? _prefsBg.Image.Height : 461);
+            _prefsContentH = Math.Max(cy + 24, _prefsBg.Image != null ? _prefsBg.Image.Height : 461);
             _prefsContent.SetBounds(0, -_prefsVBar.Value, contentW, _prefsContentH);
             // The bar range is set from the content height and the visible height. The following
             // ApplyPrefsScroll moves the content to the bar's value.
@@ -686,14 +686,14 @@ namespace WindowsFormsApplication31
 
         /// <summary>
         /// Lays out one 30-pixel row and advances y by 30. The label drops 6 pixels into the row. A
-        /// checkbox is placed so that its right edge, AuthInputH wide, ends at ctrlX + 229. A
+        /// checkbox is placed so that its right edge, 23 px wide, ends at ctrlX + 229. A
         /// select starts at ctrlX.
         /// </summary>
         private static void PlaceRow(Label lbl, PrefsCheck check, PrefsSelect select, int left, int ctrlX, ref int y)
         {
             lbl.Location = new Point(left, y + 6);
             if (check != null)
-                check.Location = new Point(ctrlX + 229 - AuthInputH, y + 1);
+                check.Location = new Point(ctrlX + 229 - 23, y + 1);
             if (select != null)
                 select.Location = new Point(ctrlX, y);
             y = y + 30;

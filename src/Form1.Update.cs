@@ -117,8 +117,8 @@ namespace WindowsFormsApplication31
         bool TrySelfUpdate()
         {
             var host = _host;
-            if (!PortOpen(host, 8888)) return false;
-            var json = DownloadTextSilent("http://" + host + ":8888/client/launcher.json");
+            if (!PortOpen(host, PortalPort)) return false;
+            var json = DownloadTextSilent("http://" + host + ":" + PortalPort + "/client/launcher.json");
             var feed = ParseLauncherFeed(json);
             if (feed == null) return false;
 
@@ -144,7 +144,7 @@ namespace WindowsFormsApplication31
             }
 
             ShowDownload(feed.FileName + "  ·  закачка…", 0.02f, -1f, true);
-            var dlUrl = "http://" + host + ":8888/client/files/" + feed.RelPath.Replace('\\', '/').TrimStart('/');
+            var dlUrl = "http://" + host + ":" + PortalPort + "/client/files/" + feed.RelPath.Replace('\\', '/').TrimStart('/');
             var tmpNew = feed.LocalPath + ".new";
             if (File.Exists(tmpNew))
             {
@@ -634,7 +634,7 @@ namespace WindowsFormsApplication31
             {
                 var par = new System.Threading.Tasks.ParallelOptions
                 {
-                    MaxDegreeOfParallelism = Math.Min(3, Math.Max(1, small.Count)),
+                    MaxDegreeOfParallelism = Math.Min(FileParallelism, Math.Max(1, small.Count)),
                     CancellationToken = cancel
                 };
                 try

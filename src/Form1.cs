@@ -75,10 +75,6 @@ namespace WindowsFormsApplication31
         private const int PbInsetL = 11;
         private const int PbInsetT = 10;
         private const int PbFillW = 354;
-        /// <summary>
-        /// Also serves as the minimum height of the login and password text boxes in
-        /// LayoutAuthFields.
-        /// </summary>
         private const int PbFillH = 12;
         private const int PbSmallInsetL = 10;
         private const int PbSmallInsetT = 9;
@@ -381,7 +377,7 @@ namespace WindowsFormsApplication31
             // Continuing the example: text width max(40,148-12)=136 and height max(12,23-9)=14, so
             // the login box sits at (169,209,136,14).
             int tw = Math.Max(40, inputW - padL - padR);
-            int th = Math.Max(PbFillH, inputH - padT - padB);
+            int th = Math.Max(12, inputH - padT - padB);
             _loginBox.SetBounds(inputX + padL, boxTop + padT, tw, th);
             _passBox.SetBounds(inputX + padL, passTop + padT, tw, th);
             _loginBox.BringToFront();
