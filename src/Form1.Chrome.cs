@@ -29,7 +29,6 @@ namespace WindowsFormsApplication31
             // no GDI handles outlive the call.
             using (var bodyF = new Font("Segoe UI", 10.5f))
             using (var smallF = new Font("Segoe UI", 8.5f))
-            using (new Font("Segoe UI", 10f, FontStyle.Bold))
             using (var gold = new SolidBrush(Gold))
             using (var pale = new SolidBrush(Pale))
             using (var dim = new SolidBrush(Dim))
@@ -61,8 +60,8 @@ namespace WindowsFormsApplication31
                         // The password label sits one input height plus 6 px below the login
                         // label, so both line up with their input boxes.
                         float py = _authFrame.Y + 8 + AuthInputH + 6;
-                        g.DrawString(_lang == "eng" ? "Login:" : "Логин:", authLblF, lab, (float)_authFrame.X, ly);
-                        g.DrawString(_lang == "eng" ? "Password:" : "Пароль:", authLblF, lab, (float)_authFrame.X, py);
+                        g.DrawString(_lang == "eng" ? "Login:" : "Логин:", authLblF, lab, _authFrame.X, ly);
+                        g.DrawString(_lang == "eng" ? "Password:" : "Пароль:", authLblF, lab, _authFrame.X, py);
                     }
                 }
 
@@ -85,7 +84,7 @@ namespace WindowsFormsApplication31
                     // Only the exact value "rus" shows the Russian label; any other value shows
                     // "Eng".
                     var langLabel = _lang == "rus" ? "Рус" : "Eng";
-                    g.DrawString(langLabel, smallF, gold, (float)_langFrame.X, (float)_langFrame.Y);
+                    g.DrawString(langLabel, smallF, gold, _langFrame.X, _langFrame.Y);
                 }
             }
         }

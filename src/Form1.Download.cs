@@ -127,9 +127,6 @@ namespace WindowsFormsApplication31
             long lastUiMs = -500L;
             Stopwatch speedSw = Stopwatch.StartNew();
             object gate = new object();
-            string blockUrl = url;
-            ManifestFile file = f;
-            int fileIndex = index, fileCount = count;
             ParallelOptions po = new ParallelOptions { MaxDegreeOfParallelism = RangeParallelism, CancellationToken = cancel };
             Exception workerEx = null;
             using (FileStream partFs = new FileStream(part, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite)) {
@@ -137,10 +134,10 @@ namespace WindowsFormsApplication31
                     Parallel.For(0, stale.Count, po, delegate(int si) {
                         int bi = stale[si];
                         long start = (long)bi * blockSize;
-                        int len = (int)Math.Min(blockSize, file.size - start);
-                        byte[] data = DownloadRange(host, blockUrl, start, start + len - 1);
-                        if (data.Length != len) { throw new Exception("bad block size " + file.path + " block " + bi); }
-                        if (!String.Equals(Sha256Bytes(data), file.blocks[bi], StringComparison.OrdinalIgnoreCase)) { throw new Exception("block hash mismatch " + file.path + " #" + bi); }
+                        int len = (int)Math.Min(blockSize, f.size - start);
+                        byte[] data = DownloadRange(host, url, start, start + len - 1);
+                        if (data.Length != len) { throw new Exception("bad block size " + f.path + " block " + bi); }
+                        if (!String.Equals(Sha256Bytes(data), f.blocks[bi], StringComparison.OrdinalIgnoreCase)) { throw new Exception("block hash mismatch " + f.path + " #" + bi); }
                         lock (partFs) {
                             partFs.Seek(start, SeekOrigin.Begin);
                             partFs.Write(data, 0, data.Length);
@@ -153,7 +150,7 @@ namespace WindowsFormsApplication31
                             lastUiMs = ms;
                             double bps = totalGot * 1000.0 / Math.Max(1, ms);
                             float fileP = needBytes > 0 ? Math.Min(1f, totalGot / (float)needBytes) : 0f;
-                            ShowDownload(file.path + "  ·  " + doneNow + "/" + stale.Count + " блоков  ·  " + FormatSpeed(bps) + "  ·  " + (fileIndex + 1) + "/" + fileCount, (fileIndex + fileP) / Math.Max(1, fileCount), fileP, false);
+                            ShowDownload(f.path + "  ·  " + doneNow + "/" + stale.Count + " блоков  ·  " + FormatSpeed(bps) + "  ·  " + (index + 1) + "/" + count, (index + fileP) / Math.Max(1, count), fileP, false);
                         }
                     });
                 }

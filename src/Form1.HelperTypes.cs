@@ -297,7 +297,7 @@ namespace WindowsFormsApplication31
 
                 int block = d.stale[si];
                 long offset = (long)block * d.blockSize;
-                int len = (int)Math.Min((long)d.blockSize, d.TargetFile.size - offset);
+                int len = (int)Math.Min(d.blockSize, d.TargetFile.size - offset);
 
                 byte[] data = d.FormOwner.DownloadRange(d.host, d.url, offset, offset + len - 1L);
                 d.cancel.ThrowIfCancellationRequested();
@@ -327,7 +327,7 @@ namespace WindowsFormsApplication31
                     double speed = d.downloaded * 1000d / now;
                     // When needBytes is zero, part counts as complete rather than dividing by
                     // zero.
-                    float part = d.needBytes > 0L ? Math.Min(1f, (float)d.downloaded / (float)d.needBytes) : 1f;
+                    float part = d.needBytes > 0L ? Math.Min(1f, d.downloaded / (float)d.needBytes) : 1f;
                     string text = FileTail(d.TargetFile.path)
                         + "  ·  блоки " + d.doneBlocks + "/" + d.stale.Count
                         + "  ·  " + FormatBytes(d.downloaded)

@@ -432,7 +432,6 @@ namespace WindowsFormsApplication31
                 BackgroundImage = Skin("cancel"),
                 TabStop = false
             };
-            _ripCancelBtn.FlatAppearance.BorderSize = 0;
             _ripCancelBtn.Click += (s, e) => CancelClientUpdate();
             // The hover and pressed images fall back to the plain "cancel" skin when that variant
             // is missing. While the button is disabled, only MouseLeave changes its image, and it

@@ -33,7 +33,7 @@ namespace WindowsFormsApplication31
         {
             if (b == null) return;
             b.Enabled = on;
-            string key = (object)b == (object)this._prefsApply ? "apply" : ((object)b == (object)this._prefsCancel ? "prefs_cancel" : ((object)b == (object)this._prefsReset ? "reset" : "reinstall"));
+            string key = b == this._prefsApply ? "apply" : (b == this._prefsCancel ? "prefs_cancel" : (b == this._prefsReset ? "reset" : "reinstall"));
             b.BackgroundImage = on ? this.PrefsSkinLocalized(key) : (this.PrefsSkinLocalized(key + "_disabled") ?? this.PrefsSkinLocalized(key));
         }
 
@@ -74,9 +74,8 @@ namespace WindowsFormsApplication31
             for (i = 0; i < this._screenOpts.Count; i++)
                 opts.Add(new PrefsOpt(this._screenOpts[i].ToString(), i));
             int sel = 0;
-            int j;
             // Searched again because the sort can move the new entry away from the end.
-            for (j = 0; j < this._screenOpts.Count; j++)
+            for (int j = 0; j < this._screenOpts.Count; j++)
                 if (this._screenOpts[j].Width == w && this._screenOpts[j].Height == h) { sel = j; break; }
             this._prefsScreen.SetOptions(opts, sel);
             return sel;
@@ -321,7 +320,7 @@ namespace WindowsFormsApplication31
             this._srvHeadLoad = MakeSrvHead("Загрузка", ContentAlignment.MiddleCenter);
             this._srvHeadState = MakeSrvHead("Статус", ContentAlignment.MiddleLeft);
             this._srvBody = new RipBufferedPanel { AutoScroll = true, BackColor = SrvBodyBack, BorderStyle = BorderStyle.None, Cursor = Cursors.Default };
-            this._srvBody.Paint += new PaintEventHandler(this.SrvBody_Paint);
+            this._srvBody.Paint += this.SrvBody_Paint;
             this._srvHost.Controls.Add(this._srvOuterBg);
             this._srvHost.Controls.Add(this._srvListBg);
             this._srvHost.Controls.Add(this._srvTitle);

@@ -433,30 +433,28 @@ namespace WindowsFormsApplication31
             b.FlatAppearance.BorderSize = 0;
             b.FlatAppearance.MouseDownBackColor = Color.Transparent;
             b.FlatAppearance.MouseOverBackColor = Color.Transparent;
-            // The local copy of kind is captured by the handlers below.
-            string k = kind;
             b.MouseEnter += delegate
             {
                 if (b.Enabled)
-                    b.BackgroundImage = PrefsSkinLocalized(k + "_hover") ?? PrefsSkinLocalized(k);
+                    b.BackgroundImage = PrefsSkinLocalized(kind + "_hover") ?? PrefsSkinLocalized(kind);
             };
             // On leave the skin follows the enabled state, so a disabled button shows its
             // _disabled image again.
             b.MouseLeave += delegate
             {
                 b.BackgroundImage = b.Enabled
-                    ? PrefsSkinLocalized(k)
-                    : (PrefsSkinLocalized(k + "_disabled") ?? PrefsSkinLocalized(k));
+                    ? PrefsSkinLocalized(kind)
+                    : (PrefsSkinLocalized(kind + "_disabled") ?? PrefsSkinLocalized(kind));
             };
             b.MouseDown += delegate
             {
                 if (b.Enabled)
-                    b.BackgroundImage = PrefsSkinLocalized(k + "_down") ?? PrefsSkinLocalized(k);
+                    b.BackgroundImage = PrefsSkinLocalized(kind + "_down") ?? PrefsSkinLocalized(kind);
             };
             b.MouseUp += delegate
             {
                 if (b.Enabled)
-                    b.BackgroundImage = PrefsSkinLocalized(k + "_hover") ?? PrefsSkinLocalized(k);
+                    b.BackgroundImage = PrefsSkinLocalized(kind + "_hover") ?? PrefsSkinLocalized(kind);
             };
             return b;
         }

@@ -60,9 +60,8 @@ namespace WindowsFormsApplication31
                         if (FileAtLeast(f, 1)) mapsCount++;
                     }
                 }
-                var mapsMin = MinMapsBinCount;
-                if (mapsCount < mapsMin)
-                    miss.Add("data/Bin/Maps_*.bin (" + mapsCount + "<" + mapsMin + ")");
+                if (mapsCount < MinMapsBinCount)
+                    miss.Add("data/Bin/Maps_*.bin (" + mapsCount + "<" + MinMapsBinCount + ")");
 
                 // Крупные данные — минимум 1 байт (проверка существования)
                 foreach (var rel in RequiredRelPaths)

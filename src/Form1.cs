@@ -203,9 +203,6 @@ namespace WindowsFormsApplication31
         private int _dlUiTick;
 
         private static IPAddress _bindIp;
-        private static Comparison<ResolutionOpt> ResolutionSortAscending;
-        private static Comparison<ResolutionOpt> ResolutionSortDescending;
-        private static BindIPEndPoint BindEndPoint;
 
         public Form1()
         {
@@ -310,10 +307,8 @@ namespace WindowsFormsApplication31
                 b.Size = new Size(105, 30);
             }
 
-            {
-                ToolTip tip = new ToolTip();
-                tip.SetToolTip(playButton, "Играть / Обновить (молоток = полная проверка)");
-            }
+            ToolTip tip = new ToolTip();
+            tip.SetToolTip(playButton, "Играть / Обновить (молоток = полная проверка)");
         }
 
         private static Image Skin(string kind, string state = null)
@@ -389,7 +384,7 @@ namespace WindowsFormsApplication31
             // The fields show only when the layout does not hide auth, the caller reports the
             // server as fine, and no update or integrity check is running. _authVisible records
             // the result for other code.
-            bool show = !_hideAuth && serverOk != false && !_updating && !_checking;
+            bool show = !_hideAuth && serverOk && !_updating && !_checking;
             _authVisible = show;
             _loginBg.Visible = show;
             _passBg.Visible = show;
@@ -667,8 +662,6 @@ namespace WindowsFormsApplication31
                 // square toolbar circles only (not tab header strips)
                 if (Math.Abs(w.W - w.H) <= 4 && w.W >= 70) ClipRound(btn);
 
-                // Local copy captured by the Click handler.
-                LauncherUi.LauncherWidget widget = w;
                 btn.MouseEnter += (s, e) => { if (hover != null) btn.BackgroundImage = hover; };
                 btn.MouseLeave += (s, e) =>
                 {
@@ -681,7 +674,7 @@ namespace WindowsFormsApplication31
                 };
                 btn.MouseDown += (s, e) => { if (down != null) btn.BackgroundImage = down; };
                 btn.MouseUp += (s, e) => { if (hover != null) btn.BackgroundImage = hover; };
-                btn.Click += (s, e) => RunWidget(widget);
+                btn.Click += (s, e) => RunWidget(w);
                 btn.Disposed += (s, e) => { foreach (Image img in owned) img.Dispose(); };
 
                 string tip = ToolbarTip(action);
