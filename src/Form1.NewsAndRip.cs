@@ -240,10 +240,10 @@ namespace WindowsFormsApplication31
         private bool TryParseNewsFeed(string json)
         {
             if (string.IsNullOrEmpty(json)) return false;
-            string bt = JsonStr(json, "bannerTitle");
-            string bs = JsonStr(json, "bannerText");
-            if (!string.IsNullOrEmpty(bt)) _newsBannerHeading = bt;
-            if (!string.IsNullOrEmpty(bs)) _newsBannerText = bs;
+            string heading = JsonStr(json, "bannerTitle");
+            string bannerText = JsonStr(json, "bannerText");
+            if (!string.IsNullOrEmpty(heading)) _newsBannerHeading = heading;
+            if (!string.IsNullOrEmpty(bannerText)) _newsBannerText = bannerText;
 
             var items = new List<NewsItem>();
             // Matches objects whose keys come in exactly this order, title then date then url,
